@@ -1,0 +1,4 @@
+namespace BradaRa.UI
+{
+    public enum SettingsPage { Account, Assistant, Security, Rendering, History, Office }
+}
