@@ -16,6 +16,6 @@ internal sealed class CalcResult
     /// <summary>Trechos lineares: referência, comprimento e elementos.</summary>
     public List<(string Name, double Length, List<string> Elements)> Sides { get; } = [];
 
-    /// <summary>Itens pontuais: referência, distância e elementos.</summary>
-    public List<(string Name, double Distance, List<string> Elements)> Items { get; } = [];
+    /// <summary>Itens pontuais: referência, diferença relativa e elementos.</summary>
+    public List<(string Label, double Relative, List<string> Elements)> Items { get; } = [];
 }

@@ -1,4 +1,5 @@
 using System.Globalization;
+using BradaRa.Normativo.Domain;
 using BradaRa.Normativo.Geometria;
 using BradaRa.Normativo.Leitura;
 using Clipper2Lib;
