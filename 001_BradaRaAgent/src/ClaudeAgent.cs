@@ -345,9 +345,8 @@ public sealed class ClaudeAgent
     /// Copies the pending blocks, so the Clear at commit time does not empty the message that has
     /// just been stored in the history.
     /// </summary>
-    private BetaMessageParam PendingMessage() => new()
+    private BetaMessageParam PendingMessage() => new BetaUserMessageParam
     {
-        Role = Role.User,
         Content = new List<BetaContentBlockParam>(_pending),
     };
 
@@ -456,7 +455,7 @@ public sealed class ClaudeAgent
             _pending.Clear();
             // The assistant message goes right after the user message it answers. Thinking blocks
             // keep their signatures so they can be sent back on later requests.
-            _history.Add(new BetaMessageParam { Role = Role.Assistant, Content = contentParams });
+            _history.Add(new BetaAssistantMessageParam { Content = contentParams });
 
             // Tool blocks run only when the stop reason is tool_use or max_tokens.
             if (toolUses.Count > 0 && (stop == "tool_use" || stop == "max_tokens"))

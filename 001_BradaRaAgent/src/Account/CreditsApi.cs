@@ -14,18 +14,6 @@ using System.Text.Json.Nodes;
 
 namespace BradaRa.Agent.Account;
 
-/// <summary>Uma linha do extrato (compra, recarga, consumo).</summary>
-/// <param name="At">Quando aconteceu.</param>
-/// <param name="Type">"compra", "recarga", "consumo"…</param>
-/// <param name="Cents">Centavos da linha (negativo = débito).</param>
-/// <param name="Note">Texto do movimento, quando há.</param>
-/// <param name="Person">Quem consumiu (na visão do time).</param>
-/// <param name="Level">Nível de consumo, quando é um consumo.</param>
-/// <param name="Project">Projeto a que o consumo pertence, quando há.</param>
-public sealed record StatementLine(
-    DateTimeOffset At, string Type, long Cents, string? Note, string? Person,
-    string? Level, string? Project) : CreditLine(At, Type, Cents, Note);
-
 /// <summary>Cliente do motor de créditos do servidor (api/ia/…, api/creditos,
 /// api/conta/…, api/equipe/…), com a sessão da conta Obmetra como identidade.</summary>
 public sealed class CreditsApi : ICreditsApi
@@ -91,17 +79,17 @@ public sealed class CreditsApi : ICreditsApi
         // back to the requested level, and missing amounts and flags read as 0 and false, so a
         // CapCents of 0 can also mean the field was absent.
         return new TaskPlan(
-            Task: CreditsReader.Str(data, "tarefa") is { } task && Guid.TryParse(task, out var g) ? g : null,
+            TaskId: CreditsReader.Str(data, "tarefa") is { } task && Guid.TryParse(task, out var g) ? g : null,
             Level: CreditsReader.Str(data, "nivel") ?? request.Level,
             LevelName: CreditsReader.Str(data, "nivelNome") ?? string.Empty,
             Reason: CreditsReader.Str(data, "motivo"),
             FirstStepCents: CreditsReader.Long(data, "primeiraEtapaCentavos"),
-            MinCents: CreditsReader.Long(data, "estimativaMinCentavos"),
-            MaxCents: CreditsReader.Long(data, "estimativaMaxCentavos"),
+            EstimateMinCents: CreditsReader.Long(data, "estimativaMinCentavos"),
+            EstimateMaxCents: CreditsReader.Long(data, "estimativaMaxCentavos"),
             CapCents: CreditsReader.Long(data, "tetoCentavos"),
             BalanceCents: CreditsReader.Long(data, "saldoCentavos"),
             BalanceAfterCapCents: CreditsReader.Long(data, "saldoAposTetoCentavos"),
-            Confirm: CreditsReader.Bool(data, "confirmar"),
+            NeedsConfirmation: CreditsReader.Bool(data, "confirmar"),
             NeedsUltraConfirmation: CreditsReader.Bool(data, "precisaConfirmarUltra"));
     }
 

@@ -38,3 +38,25 @@ public sealed record SalesContact(
     int Users,
     string MonthlyBudget,
     string Message);
+
+/// <summary>
+/// La suscripción vigente: plan, estado, renovación y, si hay, el cambio ya agendado.
+/// </summary>
+public sealed record CurrentSubscription(
+    string Plan,
+    string Name,
+    string Status,
+    DateTimeOffset? RenewsAt,
+    bool CancelAtPeriodEnd,
+    string? ScheduledPlan,
+    string? ScheduledName,
+    DateTimeOffset? ScheduledAt);
+
+/// <summary>Un plan de suscripción ofrecido, con la acción que corresponde a la cuenta.</summary>
+public sealed record SubscriptionOffer(
+    string Id,
+    string Name,
+    long PriceCents,
+    long SaldoCents,
+    long? FirstMonthCents,
+    string Action);

@@ -214,7 +214,7 @@ public sealed partial class PaidTurnRunner
         if (plan.NeedsUltraConfirmation)
         {
             var choice = await _prompts.ConfirmUltraAsync(plan, ct).ConfigureAwait(true);
-            if (choice == UltraChoice.ConfirmUltra)
+            if (choice == UltraChoice.UseUltra)
             {
                 await _api.ConfirmUltraAsync(TaskOf(plan), ct).ConfigureAwait(true);
                 return Consent.Accepted;
@@ -285,9 +285,10 @@ public sealed partial class PaidTurnRunner
         // the request from the agent's current state.
         while (true)
         {
-            var planRequest = new PlanRequest(level, _agent.BuildNextRequestJson(), previous, request.Program,
-                request.ProjectName, request.ProjectId, request.Question, request.Attachments.Count > 0,
-                _agent.MessageCount, request.ProjectSummary);
+            var planRequest = new PlanRequest { Level = level, Request = _agent.BuildNextRequestJson(),
+                PreviousTask = previous, Program = request.Program, ProjectName = request.ProjectName,
+                ProjectId = request.ProjectId, Question = request.Question, HasAttachments = request.Attachments.Count > 0,
+                Messages = _agent.MessageCount, ProjectSummary = request.ProjectSummary };
             try
             {
                 return await _api.PlanAsync(planRequest, ct).ConfigureAwait(true);
@@ -435,6 +436,27 @@ public sealed partial class PaidTurnRunner
     /// <summary>O que a pausa decidiu: parar, ou seguir com o plano seguinte.</summary>
     private sealed record PauseDecision(bool Stop, TaskPlan? Next);
 
+    /// <summary>
+    /// Asks what to do after a pause. Raising the cap keeps the task under the new cap; continuing
+    /// plans the next task from the paused one; stopping ends the turn.
+    /// </summary>
+    private async Task<PauseDecision> DecideOnPauseAsync(TurnRequest request, TaskPlan plan,
+        CreditPauseException pause, IAgentObserver observer, CancellationToken ct)
+    {
+        PauseChoice choice = await AskOnPauseAsync(request, plan, pause, observer, ct).ConfigureAwait(true);
+        switch (choice.Action)
+        {
+            case PauseAction.RaiseCap:
+                long cap = await _api.RaiseCapAsync(TaskOf(plan), choice.RaiseCents, ct).ConfigureAwait(true);
+                return new PauseDecision(false, plan with { CapCents = cap });
+            case PauseAction.Continue:
+                return new PauseDecision(false, await ContinueAsync(request, plan.TaskId, observer, ct)
+                    .ConfigureAwait(true));
+            default:
+                return new PauseDecision(true, null);
+        }
+    }
+
     /// <summary>Os codigos que dizem que a tarefa ja nao existe no servidor.</summary>
     private static bool IsTaskGone(AccountException ex) => ex.Code is
         "tarefa_encerrada" or "tarefa_inexistente" or "tarefa_expirada";
@@ -472,7 +494,7 @@ public sealed partial class PaidTurnRunner
                 + "programa agora, ele não poderá ser continuado depois.", true);
 
         // Any pause that is not a cap hit is reported as a budget overrun.
-        PauseKind kind = pause.CapReached ? PauseKind.CapReached : PauseKind.BudgetExceeded;
+        PauseKind kind = pause.CapReached ? PauseKind.CapReached : PauseKind.NoBalance;
         bool raised = raisedCap.HasValue;
         // The caps request is made only when the cap was not just raised, the pause is a cap hit
         // and the plan is at "ultra".

@@ -4,10 +4,6 @@
  * empty.
  */
 using System.Collections.Concurrent;
-using Autodesk.Revit.DB;
-using Autodesk.Revit.DB.Architecture;
-using Autodesk.Revit.ApplicationServices;
-using BradaRa.Agent.Tools;
 
 namespace BradaRa.Agent.FreeTools;
 
