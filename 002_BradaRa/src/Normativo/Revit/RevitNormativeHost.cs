@@ -166,7 +166,7 @@ public sealed class RevitNormativeHost : INormativeHost
                 ProjectId = moduleProjectId,
                 SourceUnit = "ft",
                 SourceUnitToMeters = Ft,
-                UnitOrigin = ValueOrigin.Derived,
+                UnitOrigin = ValueOrigin.Medido,
                 CoordinateSystem = "Revit: coordenadas internas do projeto (planta XY, em metros); "
                     + "cotas pela elevação de projeto dos níveis",
                 Phase = string.IsNullOrWhiteSpace(mapping.Phase) ? null : mapping.Phase,
@@ -186,7 +186,7 @@ public sealed class RevitNormativeHost : INormativeHost
                 if (active == null || active.Document.CreationGUID != doc.CreationGUID)
                     snapshot.Gaps.Add(new DataGap
                     {
-                        Code = "selecao-indisponivel", Severity = GapSeverity.Blocker,
+                        Code = "selecao-indisponivel", Severity = GapSeverity.Bloqueante,
                         Message = "Ative o projeto no Revit para analisar a seleção.",
                     });
                 else
@@ -209,7 +209,7 @@ public sealed class RevitNormativeHost : INormativeHost
                 {
                     snapshot.Gaps.Add(new DataGap
                     {
-                        Code = "vinculo-nao-lido", Severity = GapSeverity.Info,
+                        Code = "vinculo-nao-lido", Severity = GapSeverity.Ressalva,
                         Message = linked == null
                             ? $"Vínculo \"{link.Name}\" não carregado: não foi lido."
                             : $"Vínculo \"{link.Name}\" não foi lido (opção desligada).",
@@ -223,7 +223,7 @@ public sealed class RevitNormativeHost : INormativeHost
             if (mapping.IsEmpty)
                 snapshot.Gaps.Add(new DataGap
                 {
-                    Code = "mapeamento-vazio", Severity = GapSeverity.Blocker,
+                    Code = "mapeamento-vazio", Severity = GapSeverity.Bloqueante,
                     Message = "Nenhum mapeamento configurado: indique quais esquemas, regiões, linhas ou "
                         + "níveis representam terreno, projeções e áreas.",
                 });
@@ -256,7 +256,7 @@ public sealed class RevitNormativeHost : INormativeHost
             {
                 s.Gaps.Add(new DataGap
                 {
-                    Code = "opcao-de-projeto", Severity = GapSeverity.Attention,
+                    Code = "opcao-de-projeto", Severity = GapSeverity.Aviso,
                     Message = $"Área {id} está na opção de projeto secundária \"{opcaoSecundaria.Name}\" e foi ignorada.",
                     ElementIds = { id },
                 });
@@ -268,14 +268,14 @@ public sealed class RevitNormativeHost : INormativeHost
             // se a área cobrada soma ou subtrai do computável; sem valor válido,
             // a área não entra no cálculo até ser classificada.
             if (rule is not { Kind: "parametro" } && mapping.ClassificationParameter.Length > 0
-                && role is ElementRole.ComputableUse or ElementRole.NonComputableUse)
+                && role is ElementRole.AreaComputavel or ElementRole.AreaNaoComputavel)
             {
                 var classification = (area.LookupParameter(mapping.ClassificationParameter)?.AsString() ?? string.Empty)
                     .Trim().ToLowerInvariant();
                 role = classification switch
                 {
-                    "computavel" => ElementRole.ComputableUse,
-                    "nao-computavel" or "não-computável" or "nao computavel" => ElementRole.NonComputableUse,
+                    "computavel" => ElementRole.AreaComputavel,
+                    "nao-computavel" or "não-computável" or "nao computavel" => ElementRole.AreaNaoComputavel,
                     _ => role,
                 };
                 if (classification == "computavel" || classification is "nao-computavel" or "não-computável" or "nao computavel")
@@ -284,8 +284,8 @@ public sealed class RevitNormativeHost : INormativeHost
                 {
                     s.Gaps.Add(new DataGap
                     {
-                        Code = "area-sem-classificacao", Severity = GapSeverity.Blocker,
-                        Role = ElementRole.ComputableUse,
+                        Code = "area-sem-classificacao", Severity = GapSeverity.Bloqueante,
+                        Role = ElementRole.AreaComputavel,
                         Message = $"Área {id} ({area.Name}) sem classificação válida no parâmetro "
                             + $"\"{mapping.ClassificationParameter}\" (\"{classification}\"): não entra no cálculo.",
                         ElementIds = { id }, Data = { ["parametro"] = mapping.ClassificationParameter },
@@ -296,7 +296,7 @@ public sealed class RevitNormativeHost : INormativeHost
             var element = new SnapshotElement
             {
                 Id = id, Category = "Area", Role = role,
-                RoleOrigin = ValueOrigin.Derived, Source = source,
+                RoleOrigin = ValueOrigin.Medido, Source = source,
                 Name = area.Name, Level = (area as SpatialElement)?.Level?.Name,
                 HostAreaM2 = area.Area > 0 ? Math.Round(area.Area * Ft * Ft, 6) : null,
                 FromLink = embedded,
@@ -305,7 +305,7 @@ public sealed class RevitNormativeHost : INormativeHost
             if (segments == null || segments.Count == 0 || area.Area <= 0)
                 s.Gaps.Add(new DataGap
                 {
-                    Code = "area-sem-contorno", Severity = GapSeverity.Attention, Role = role,
+                    Code = "area-sem-contorno", Severity = GapSeverity.Aviso, Role = role,
                     Message = $"Área {id} ({area.Name}) não está fechada ou não tem contorno.",
                     ElementIds = { id },
                 });
@@ -352,12 +352,12 @@ public sealed class RevitNormativeHost : INormativeHost
                 Id = $"{prefix}{curve.Id.Value}", Category = "Line", Role = rule.Role,
                 Source = $"Estilo de linha {style}", FromLink = embedded,
             };
-            if (rule.Role is ElementRole.Overlap or ElementRole.Projection or ElementRole.Occupation)
+            if (rule.Role is ElementRole.DivisaFrente or ElementRole.DivisaLateral or ElementRole.DivisaFundos)
                 element.Lines.Add(points);
             else
                 s.Gaps.Add(new DataGap
                 {
-                    Code = "linha-sem-area", Severity = GapSeverity.Attention, Role = rule.Role,
+                    Code = "linha-sem-area", Severity = GapSeverity.Aviso, Role = rule.Role,
                     Message = $"Linha {element.Id} mapeada como {rule.Role}: linhas só valem como divisas; "
                         + "use áreas ou regiões para superfícies.",
                     ElementIds = { element.Id },

@@ -994,7 +994,7 @@ public sealed class NormativeWindow : WpfWindow
                     var add = new WpfButton { Content = "Mapear", Padding = new System.Windows.Thickness(6, 1, 6, 1), Margin = new System.Windows.Thickness(8, 1, 0, 1) };
                     add.Click += (_, _) =>
                     {
-                        rules.Add(new MappingRule { Kind = kind, Match = option, Role = ElementRole.EixoSequencial });
+                        rules.Add(new MappingRule { Kind = kind, Match = option, Role = ElementRole.AreaDeclarada });
                         DrawRules();
                     };
                     candidatesPanel.Children.Add(Row(
@@ -1427,8 +1427,8 @@ public sealed class NormativeWindow : WpfWindow
 
     private Brush OutcomeBrush(Outcome o) => o switch
     {
-        Outcome.Atende => _p.Success,
-        Outcome.NaoAtende => _p.Error,
+        Outcome.Conforme => _p.Success,
+        Outcome.Divergente => _p.Error,
         _ => _p.Muted,
     };
 
@@ -1488,10 +1488,10 @@ public sealed class NormativeWindow : WpfWindow
 
         foreach (var f in result.Findings.OrderBy(f => f.Outcome switch
         {
-            Outcome.NaoAtende => 0,
+            Outcome.Divergente => 0,
             Outcome.Inconclusivo => 1,
-            Outcome.AvaliadoNaoCalculado => 2,
-            Outcome.Atende => 3,
+            Outcome.ErroTecnico => 2,
+            Outcome.Conforme => 3,
             _ => 4,
         }))
         {
@@ -1568,7 +1568,7 @@ public sealed class NormativeWindow : WpfWindow
         {
             card.Children.Add(Expand("Pendências", f.Pending));
         }
-        if (f.Outcome == Outcome.NaoAtende && f.SuggestedAlternative.Length > 0)
+        if (f.Outcome == Outcome.Divergente && f.SuggestedAlternative.Length > 0)
         {
             card.Children.Add(T("Alternativa sugerida (sujeita à validação): " + f.SuggestedAlternative, true));
         }

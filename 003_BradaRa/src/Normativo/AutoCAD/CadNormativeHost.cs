@@ -195,7 +195,7 @@ public sealed class CadNormativeHost : INormativeHost
                 snapshot.Gaps.Add(new DataGap
                 {
                     Code = "unidade-desconhecida",
-                    Severity = GapSeverity.Fatal,
+                    Severity = GapSeverity.Bloqueante,
                     Message = "O desenho não define a unidade (INSUNITS = " + unitName + "). Confirme a unidade no mapeamento.",
                 });
             if (fileFactor is not null && mappingFactor is not null &&
@@ -203,7 +203,7 @@ public sealed class CadNormativeHost : INormativeHost
                 snapshot.Gaps.Add(new DataGap
                 {
                     Code = "unidade-divergente",
-                    Severity = GapSeverity.Fatal,
+                    Severity = GapSeverity.Bloqueante,
                     Message = $"A unidade do desenho ({unitName}) difere da confirmada ({mapping.ConfirmedUnit}). Corrija o desenho ou o mapeamento.",
                 });
 
@@ -217,7 +217,7 @@ public sealed class CadNormativeHost : INormativeHost
                     snapshot.Gaps.Add(new DataGap
                     {
                         Code = "selecao-vazia",
-                        Severity = GapSeverity.Fatal,
+                        Severity = GapSeverity.Bloqueante,
                         Message = "Nenhum objeto selecionado no AutoCAD.",
                     });
             }
@@ -252,12 +252,12 @@ public sealed class CadNormativeHost : INormativeHost
                         r.Kind == "bloco" && string.Equals(r.Match, name, StringComparison.OrdinalIgnoreCase));
                     if (blockRule is null) continue;
 
-                    if (blockRule.Role != ElementRole.ElevacaoPavimento)
+                    if (blockRule.Role != ElementRole.PontoMaisAlto)
                     {
                         snapshot.Gaps.Add(new DataGap
                         {
                             Code = "bloco-sem-geometria",
-                            Severity = GapSeverity.Normal,
+                            Severity = GapSeverity.Aviso,
                             Message = $"Bloco {name} ({eid}) mapeado como {blockRule.Role}: blocos só valem como cota (ponto mais alto).",
                             ElementIds = { eid },
                         });
@@ -273,8 +273,8 @@ public sealed class CadNormativeHost : INormativeHost
                             snapshot.Gaps.Add(new DataGap
                             {
                                 Code = "cota-ilegivel",
-                                Severity = GapSeverity.Fatal,
-                                Role = ElementRole.ElevacaoPavimento,
+                                Severity = GapSeverity.Bloqueante,
+                                Role = ElementRole.PontoMaisAlto,
                                 Message = $"Bloco {name} ({eid}): atributo \"{blockRule.Value}\" ausente ou não numérico.",
                                 ElementIds = { eid },
                             });
@@ -285,7 +285,7 @@ public sealed class CadNormativeHost : INormativeHost
                         {
                             Id = eid,
                             Category = "BlockReference",
-                            Role = ElementRole.ElevacaoPavimento,
+                            Role = ElementRole.PontoMaisAlto,
                             Source = "Bloco " + name + (blockRule.Value.Length > 0
                                 ? ", atributo " + blockRule.Value + " (cota declarada, em metros)"
                                 : ", Z da inserção"),
@@ -299,8 +299,8 @@ public sealed class CadNormativeHost : INormativeHost
                     r.Kind == "layer" && string.Equals(r.Match, e.Layer, StringComparison.OrdinalIgnoreCase));
                 if (rule is null) continue;
 
-                bool isLine = rule.Role is ElementRole.NucleoShaftHorizontal or ElementRole.EixoShaft
-                    or ElementRole.EixoSkewHorizontal;
+                bool isLine = rule.Role is ElementRole.DivisaFrente or ElementRole.DivisaLateral
+                    or ElementRole.DivisaFundos;
                 var el = new SnapshotElement
                 {
                     Id = eid,
@@ -335,7 +335,7 @@ public sealed class CadNormativeHost : INormativeHost
                             snapshot.Gaps.Add(new DataGap
                             {
                                 Code = "polilinha-aberta",
-                                Severity = GapSeverity.Fatal,
+                                Severity = GapSeverity.Bloqueante,
                                 Role = rule.Role,
                                 Message = $"Polilinha {eid} na layer {e.Layer} ({rule.Role}) está aberta (pontas a {gap * 1000:0.###} mm): a área não é medida.",
                                 ElementIds = { eid },
@@ -375,7 +375,7 @@ public sealed class CadNormativeHost : INormativeHost
                             snapshot.Gaps.Add(new DataGap
                             {
                                 Code = "hachura-nao-interpretada",
-                                Severity = GapSeverity.Fatal,
+                                Severity = GapSeverity.Bloqueante,
                                 Role = rule.Role,
                                 Message = "Hachura " + eid + " tem contorno formado por curvas não poligonais: recrie-a a partir de uma polilinha fechada.",
                                 ElementIds = { eid },
@@ -396,7 +396,7 @@ public sealed class CadNormativeHost : INormativeHost
                         snapshot.Gaps.Add(new DataGap
                         {
                             Code = "objeto-nao-interpretado",
-                            Severity = GapSeverity.Normal,
+                            Severity = GapSeverity.Aviso,
                             Role = rule.Role,
                             Message = $"{e.GetType().Name} {eid} na layer {e.Layer} não foi interpretado como {rule.Role}.",
                             ElementIds = { eid },
@@ -415,7 +415,7 @@ public sealed class CadNormativeHost : INormativeHost
                     snapshot.Gaps.Add(new DataGap
                     {
                         Code = "area-declarada-ambigua",
-                        Severity = GapSeverity.Normal,
+                        Severity = GapSeverity.Aviso,
                         Message = "Mais de um bloco de área declarada dentro de " + el.Id + "; usado o primeiro.",
                         ElementIds = { el.Id, owner },
                     });
@@ -440,7 +440,7 @@ public sealed class CadNormativeHost : INormativeHost
                 snapshot.Gaps.Add(new DataGap
                 {
                     Code = "mapeamento-vazio",
-                    Severity = GapSeverity.Fatal,
+                    Severity = GapSeverity.Bloqueante,
                     Message = "Nenhuma layer ou bloco mapeado: use o assistente de mapeamento.",
                 });
             return snapshot;
