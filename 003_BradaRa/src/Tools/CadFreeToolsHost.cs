@@ -33,7 +33,7 @@ namespace BradaRa.Tools
             _tracker = tracker;
         }
 
-        public FreeHostKind Kind => FreeHostKind.Cad;
+        public FreeHostKind Kind => FreeHostKind.AutoCad;
 
         public Task<string> DiagnoseAsync(string projectKey, CancellationToken cancellationToken)
             => Run(projectKey, write: false, ctx => CadToolHost.Serialize(
@@ -54,7 +54,7 @@ namespace BradaRa.Tools
                 // A limpeza não tem dry-run: confere a revisão antes de mexer e, depois de
                 // qualquer forma de encerramento, descarta o flag do desenho — a limpeza
                 // mexe em tudo e a mensagem seguinte não pode voltar cega.
-                CleanupPlan.EnsureUnchanged(FreeHostKind.Cad, _tracker.Revision(projectKey), expectedRevision);
+                CleanupPlan.EnsureUnchanged(FreeHostKind.AutoCad, _tracker.Revision(projectKey), expectedRevision);
                 try
                 {
                     using (var t = ctx.Db.TransactionManager.StartTransaction())

@@ -3,24 +3,14 @@ using System.Windows.Media;
 namespace BradaRa.UI;
 
 /// <summary>Paleta de cores da janela, no clarão do Arqevik nas duas plataformas, e por tema.</summary>
-internal sealed class Palette
+internal sealed partial class Palette
 {
     public bool IsDark { get; private init; }
 
     public static Palette Current() => IsHostThemeDark() ? Dark() : Light();
 
-    /// <summary>Tema do host: COLORTHEME é 0 no Escuro e 1 no Claro.</summary>
-    private static bool IsHostThemeDark()
-    {
-        try
-        {
-            return Convert.ToInt32(Autodesk.AutoCAD.ApplicationServices.Core.Application.GetSystemVariable("COLORTHEME")) == 0;
-        }
-        catch
-        {
-            return false;
-        }
-    }
+    /// <summary>Tema do host, lido por cada núcleo (Palette.Host.cs).</summary>
+    private static partial bool IsHostThemeDark();
 
     private static Brush B(byte r, byte g, byte b)
     {
