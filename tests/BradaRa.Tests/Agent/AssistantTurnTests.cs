@@ -1,0 +1,122 @@
+using System.Text.Json;
+using BradaRa.Agent;
+using BradaRa.Agent.Account;
+using BradaRa.Agent.Credits;
+using BradaRa.Agent.History;
+using BradaRa.StubServer;
+using Stub = BradaRa.StubServer.StubServer;
+using Microsoft.AspNetCore.Builder;
+using Xunit;
+
+namespace BradaRa.Tests.Agent;
+
+/// <summary>Turns through the SDK and the account client against the local stand-in server.</summary>
+public sealed class AssistantTurnTests : IAsyncLifetime
+{
+    private const string Token = "token-de-teste";
+    private WebApplication _server = null!;
+
+    public Task InitializeAsync()
+    {
+        _server = Stub.Start();
+        return Task.CompletedTask;
+    }
+
+    public Task DisposeAsync() => _server.StopAsync();
+
+    private ClaudeAgent NewAgent(IToolHost tools)
+    {
+        var client = AiConnection.ForAccount(_server.BaseUrl(), Token).CreateAnthropicClient();
+        return new ClaudeAgent(new AgentOptions { SystemPrompt = "Assistente de teste." }, tools,
+            ClaudeAgent.CreateSender(client), new AnthropicFileUploader(client));
+    }
+
+    [Fact]
+    public async Task A_turn_calls_the_named_tool_and_answers_from_its_result()
+    {
+        var tools = new WallTools();
+        var observer = new Recorder();
+
+        await NewAgent(tools).RunAsync("use criar_parede nome=P1", null, null, observer, default);
+
+        Assert.Equal("P1", tools.Created.Single());
+        Assert.Contains(observer.Texts, t => t.Contains("parede P1 criada"));
+    }
+
+    [Fact]
+    public async Task A_paid_turn_without_balance_asks_and_stops_before_the_model()
+    {
+        var account = new AccountClient(_server.BaseUrl());
+        var prompts = new StopPrompts();
+        var agent = NewAgent(new WallTools());
+        var runner = new PaidTurnRunner(agent, new CreditsApi(account, () => Token), prompts, null, null);
+
+        var outcome = await runner.RunAsync(new TurnRequest { Question = "use criar_parede nome=P2" },
+            new Recorder(), default);
+
+        Assert.Equal(TurnResult.Cancelled, outcome.Result);
+        var pause = Assert.Single(prompts.Pauses);
+        Assert.Equal(PauseKind.NoBalance, pause.Kind);
+        Assert.Equal(0, pause.BalanceCents);
+        Assert.Equal(0, agent.MessageCount);
+    }
+
+    [Fact]
+    public async Task The_purchase_page_lists_the_server_catalog()
+    {
+        var api = new PurchaseApi(new AccountClient(_server.BaseUrl()), () => Token);
+
+        var page = PurchasePageModel.From(await api.GetCatalogAsync(default));
+
+        Assert.NotEmpty(page.Plans);
+        Assert.NotEmpty(page.Packs);
+    }
+
+    private sealed class WallTools : IToolHost
+    {
+        public List<string> Created { get; } = new();
+
+        public IReadOnlyList<ToolDefinition> Definitions { get; } =
+        [
+            new ToolDefinition("criar_parede", "Cria uma parede.", JsonDocument.Parse(
+                """{"type":"object","properties":{"nome":{"type":"string"}},"required":["nome"]}""").RootElement),
+        ];
+
+        public Task<ApprovalRequest?> GetApprovalRequestAsync(string name, JsonElement input, CancellationToken ct) =>
+            Task.FromResult<ApprovalRequest?>(null);
+
+        public Task<ToolOutcome> ExecuteAsync(string name, JsonElement input, CancellationToken ct)
+        {
+            string wall = input.GetProperty("nome").GetString()!;
+            Created.Add(wall);
+            return Task.FromResult(ToolOutcome.Ok("parede " + wall + " criada"));
+        }
+    }
+
+    private sealed class Recorder : IAgentObserver
+    {
+        public List<string> Texts { get; } = new();
+        public void OnAssistantText(string text) => Texts.Add(text);
+        public void OnProgressNote(string text) { }
+        public void OnToolStarted(string toolUseId, string toolName, string inputJson) { }
+        public void OnToolFinished(string toolUseId, string toolName, ToolOutcome outcome, double seconds) { }
+        public void OnUsage(TurnUsage usage) { }
+        public void OnNotice(string text, bool isError) { }
+        public Task<bool> RequestApprovalAsync(ApprovalRequest request, CancellationToken ct) => Task.FromResult(true);
+    }
+
+    private sealed class StopPrompts : ICreditPrompts
+    {
+        public List<PauseInfo> Pauses { get; } = new();
+        public Task<bool> UseSavedAnswerAsync(SavedAnswer saved, CancellationToken ct) => Task.FromResult(false);
+        public Task<bool> ConfirmCostAsync(TaskPlan plan, CancellationToken ct) => Task.FromResult(true);
+        public Task<UltraChoice> ConfirmUltraAsync(TaskPlan plan, CancellationToken ct) => Task.FromResult(UltraChoice.Cancel);
+        public void OnPlanned(TaskPlan plan, string requestedLevel) { }
+
+        public Task<PauseChoice> OnPausedAsync(PauseInfo info, CancellationToken ct)
+        {
+            Pauses.Add(info);
+            return Task.FromResult(new PauseChoice(PauseAction.Stop));
+        }
+    }
+}
