@@ -182,7 +182,7 @@ internal sealed class CreditCards : ICreditPrompts
                 "Teto aumentado", CreditTexts.CapRaisedLine(info.CapCents),
                 new Choice<PauseChoice>[]
                 {
-                    Option("Continuar", new PauseChoice(PauseAction.ContinueTask, 0L), primary: true),
+                    Option("Continuar", new PauseChoice(PauseAction.Continue, 0L), primary: true),
                     Option("Parar aqui", stop),
                 },
                 Stop(stop), extras: null, ct);
@@ -193,8 +193,8 @@ internal sealed class CreditCards : ICreditPrompts
                 "Teto da tarefa atingido", CreditTexts.CapReachedLine(info.EstimateMoreCents),
                 new Choice<PauseChoice>[]
                 {
-                    Option("+" + Money.Format(500L), new PauseChoice(PauseAction.RaiseCapThenContinue, 500L), primary: true),
-                    Option("+" + Money.Format(1000L), new PauseChoice(PauseAction.RaiseCapThenContinue, 1000L)),
+                    Option("+" + Money.Format(500L), new PauseChoice(PauseAction.RaiseCap, 500L), primary: true),
+                    Option("+" + Money.Format(1000L), new PauseChoice(PauseAction.RaiseCap, 1000L)),
                     Option("Parar aqui", stop),
                 },
                 Stop(stop), extras: null, ct);
@@ -224,7 +224,7 @@ internal sealed class CreditCards : ICreditPrompts
             "Saldo insuficiente", text,
             new Choice<PauseChoice>[]
             {
-                Option("Continuar", new PauseChoice(PauseAction.ContinueTask, 0L)),
+                Option("Continuar", new PauseChoice(PauseAction.Continue, 0L)),
                 Option("Parar aqui", stop),
             },
             Stop(stop), extras, ct);
