@@ -14,6 +14,9 @@ public static class NormativeJson
         Converters = { new JsonStringEnumConverter() },
     };
 
+    /// <summary>Como <see cref="Compact"/>, indentado (exportação legível).</summary>
+    public static readonly JsonSerializerOptions Indented = new(Compact) { WriteIndented = true };
+
     /// <summary>SHA-256 (hex minúsculo) do JSON compacto do objeto.</summary>
     public static string Hash(object value)
         => Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(JsonSerializer.Serialize(value, value.GetType(), Compact))));

@@ -11,6 +11,16 @@ namespace BradaRa.Agent.Normativo;
 public sealed class CoverageInfo
 {
     public List<CoverageRule> Rules { get; set; } = new();
+    public CoveragePack Pack { get; set; } = new();
+    /// <summary>Dispositivos revisados e aprovados na base.</summary>
+    public int ApprovedProvisions { get; set; }
+    public DateTimeOffset? LastCollection { get; set; }
+    public DateTimeOffset CheckedAt { get; set; }
+    public List<CoverageExclusion> OutOfScope { get; set; } = new();
+    public List<LegalAlertRef> ActiveAlerts { get; set; } = new();
+    /// <summary>Documentos com mudança coletada e ainda não validada.</summary>
+    public List<string> UnvalidatedChanges { get; set; } = new();
+    public string Notice { get; set; } = string.Empty;
 }
 
 /// <summary>Uma regra da cobertura.</summary>
@@ -28,8 +38,15 @@ public sealed class CoverageRule
 public sealed class EstimateInfo
 {
     public string Operation { get; set; } = string.Empty;
-    public long Cents { get; set; }
-    public long BalanceCents { get; set; }
+    /// <summary>Custo máximo da operação.</summary>
+    public long MaxCents { get; set; }
+    /// <summary>Saldo disponível da conta.</summary>
+    public long AvailableCents { get; set; }
+    /// <summary>A IA está disponível no plano; senão AiDenial diz por quê.</summary>
+    public bool AiAvailable { get; set; }
+    public string? AiDenial { get; set; }
+    public string LevelNote { get; set; } = string.Empty;
+    public string Note { get; set; } = string.Empty;
 }
 
 /// <summary>Uma análise no servidor: estado, progresso e, concluída, o resultado.</summary>
@@ -88,6 +105,19 @@ public sealed class ConsultResult
     public string Answer { get; set; } = string.Empty;
     public List<string> Citations { get; set; } = new();
     public long ChargedCents { get; set; }
+    public string Status { get; set; } = string.Empty;
+    /// <summary>Aderência das conclusões às fontes citadas.</summary>
+    public string Adherence { get; set; } = string.Empty;
+    public List<string> Flags { get; set; } = new();
+    public List<ConsultSource> Sources { get; set; } = new();
+    /// <summary>Resposta reaproveitada de consulta igual, sem novo consumo.</summary>
+    public bool Reused { get; set; }
+    public string Level { get; set; } = string.Empty;
+    public string LevelReason { get; set; } = string.Empty;
+    /// <summary>Data de vigência considerada.</summary>
+    public DateTime ReferenceDate { get; set; }
+    public int ApprovedProvisions { get; set; }
+    public string Disclaimer { get; set; } = string.Empty;
 }
 
 /// <summary>Registro de uma correção aplicada ao mapeamento.</summary>

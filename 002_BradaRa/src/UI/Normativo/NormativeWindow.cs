@@ -197,9 +197,9 @@ public sealed class NormativeWindow : WpfWindow
 
     private void UpdateStatus()
     {
-        var text = _module.State == BindingState.None
+        var text = _module.State == BindingState.NotActivated
             ? "Desativado neste projeto. Nada é lido, enviado ou analisado até você ativar."
-            : _module.State == BindingState.ConflictingCopy
+            : _module.State == BindingState.NeedsConfirmation
                 ? "Este arquivo parece ser uma cópia ou foi movido: confirme na aba Início antes de usar."
                 : _module.Enabled
                     ? "Ativado neste projeto"
@@ -405,7 +405,7 @@ public sealed class NormativeWindow : WpfWindow
     };
 
     private WpfUiElement NotEnabled() => T(
-        _module.State == BindingState.ConflictingCopy
+        _module.State == BindingState.NeedsConfirmation
             ? "Confirme na aba Início se este arquivo é o mesmo projeto ou uma cópia."
             : "Ative a Análise normativa neste projeto na aba Início para usar esta seção.",
         true);
@@ -432,7 +432,7 @@ public sealed class NormativeWindow : WpfWindow
         panel.Children.Add(T("", false));
         panel.Children.Add(T("", true));
 
-        if (_module.State == BindingState.ConflictingCopy)
+        if (_module.State == BindingState.NeedsConfirmation)
         {
             panel.Children.Add(H("Este arquivo é o mesmo projeto?", 15));
             panel.Children.Add(T("A Análise normativa foi ativada em \"" + _module.Binding?.BoundPath
@@ -489,7 +489,7 @@ public sealed class NormativeWindow : WpfWindow
             panel.Children.Add(T("• " + line));
         }
         panel.Children.Add(T("", true));
-        if (_module.DataConsentStatus == ConsentStatus.Stale)
+        if (_module.DataConsentStatus == ConsentStatus.Outdated)
         {
             panel.Children.Add(new WpfTextBlock
             {
@@ -811,7 +811,7 @@ public sealed class NormativeWindow : WpfWindow
         }
         if (!_module.HasDataConsent)
         {
-            Notify(_module.DataConsentStatus == ConsentStatus.Stale
+            Notify(_module.DataConsentStatus == ConsentStatus.Outdated
                 ? "O que é enviado mudou: autorize o envio de novo na aba Início. O SQL vai ao servidor do Obmetra, que consulta o mapa digital da Prefeitura."
                 : "Autorize o envio dos dados na aba Início: o SQL vai ao servidor do Obmetra, que consulta o mapa digital da Prefeitura.",
                 true);
