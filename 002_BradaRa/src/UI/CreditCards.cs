@@ -160,23 +160,23 @@ internal sealed class CreditCards : ICreditPrompts
             CreditTexts.UltraLine(plan),
             new Choice<UltraChoice>[]
             {
-                Option("Usar Ultra nesta tarefa", UltraChoice.RunAtUltra, primary: true),
-                Option("Usar Extremo", UltraChoice.RunAtExtreme),
+                Option("Usar Ultra nesta tarefa", UltraChoice.UseUltra, primary: true),
+                Option("Usar Extremo", UltraChoice.UseExtremo),
                 Option("Cancelar", UltraChoice.Cancel),
             },
             stop: Stop(UltraChoice.Cancel), extras: null, ct);
 
     public Task<PauseChoice> OnPausedAsync(PauseInfo info, CancellationToken ct)
     {
-        PauseChoice stop = new(PauseAction.StopTask, 0L);
-        if (info.Kind == PauseKind.BeforeStep && info.AtUltraMaximum)
+        PauseChoice stop = new(PauseAction.Stop, 0L);
+        if (info.Kind == PauseKind.CapReached && info.AtUltraMaximum)
         {
             return AskAsync(
                 "Teto da tarefa atingido", CreditTexts.UltraMaximumLine(),
                 new Choice<PauseChoice>[] { Option("Parar aqui", stop, primary: true) },
                 Stop(stop), extras: null, ct);
         }
-        if (info.Kind == PauseKind.BeforeStep && info.CapRaised)
+        if (info.Kind == PauseKind.CapReached && info.CapRaised)
         {
             return AskAsync(
                 "Teto aumentado", CreditTexts.CapRaisedLine(info.CapCents),
@@ -187,7 +187,7 @@ internal sealed class CreditCards : ICreditPrompts
                 },
                 Stop(stop), extras: null, ct);
         }
-        if (info.Kind == PauseKind.BeforeStep)
+        if (info.Kind == PauseKind.CapReached)
         {
             return AskAsync(
                 "Teto da tarefa atingido", CreditTexts.CapReachedLine(info.EstimateMoreCents),

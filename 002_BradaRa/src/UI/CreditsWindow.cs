@@ -173,7 +173,7 @@ public sealed class CreditsWindow : Window
         {
             var statement = await _api.GetCreditsAsync(_cts.Token);
             var caps = await _api.GetCapsAsync(_cts.Token);
-            ShowModel(CreditsPageModel.From(statement, caps, _isOwner, caps.UltraActive));
+            ShowModel(CreditsPageModel.From(statement, caps, _isOwner, caps.UltraEnabled));
             if (_purchasePanel != null && !_purchaseLoaded)
             {
                 _purchaseLoaded = true;

@@ -181,7 +181,7 @@ internal sealed class PurchasePanel : StackPanel
             var button = ActionButton(row.Button, () => OnRowAsync(row, current));
             button.IsEnabled = row.Enabled;
             button.Margin = new Thickness(0, 6, 0, 0);
-            if (kind is PurchaseButtonKind.Checkout or PurchaseButtonKind.Upgrade)
+            if (kind is PurchaseButtonKind.Checkout or PurchaseButtonKind.ChangeNow)
             {
                 button.Background = _p.Accent;
                 button.Foreground = _p.AccentText;
@@ -258,12 +258,12 @@ internal sealed class PurchasePanel : StackPanel
         {
             case PurchaseButtonKind.Checkout:
                 return CheckoutAsync(row.Id);
-            case PurchaseButtonKind.Contact:
+            case PurchaseButtonKind.ContactSales:
                 ContactSales();
                 return Task.CompletedTask;
-            case PurchaseButtonKind.KeepCurrent when current is not null:
+            case PurchaseButtonKind.Undo when current is not null:
                 return ChangeAsync(current.Plan, current);
-            case PurchaseButtonKind.Upgrade or PurchaseButtonKind.Downgrade when current is not null:
+            case PurchaseButtonKind.ChangeNow or PurchaseButtonKind.ChangeAtRenewal when current is not null:
                 return Confirm(PurchasePageModel.ConfirmChange(row, current)) ? ChangeAsync(row.Id, current) : Task.CompletedTask;
             default:
                 return Task.CompletedTask;
