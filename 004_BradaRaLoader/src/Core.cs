@@ -5,6 +5,7 @@ using System.Runtime.Loader;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.Runtime;
 using AcAp = Autodesk.AutoCAD.ApplicationServices.Core;
+using Exception = System.Exception;
 
 namespace BradaRa.Loader;
 
