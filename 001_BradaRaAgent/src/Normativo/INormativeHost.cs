@@ -28,8 +28,8 @@ public interface INormativeHost
     /// </summary>
     Task<ProjectBinding> WriteBindingAsync(string projectKey, ProjectBinding binding, CancellationToken cancellationToken);
 
-    /// <summary>Chave do projeto e nome amigavel.</summary>
-    Task<(string Key, string Name)> DocumentIdentityAsync(string projectKey, CancellationToken cancellationToken);
+    /// <summary>Caminho do arquivo e identificador do documento.</summary>
+    Task<(string PathName, string DocumentId)> DocumentIdentityAsync(string projectKey, CancellationToken cancellationToken);
 
     /// <summary>Candidatos de mapeamento.</summary>
     Task<MappingCandidates> ListCandidatesAsync(string projectKey, CancellationToken cancellationToken);

@@ -104,7 +104,7 @@ public sealed class ListDefinitionsTool : CadTool
                     {
                         if (ent is BlockReference br)
                         {
-                            var bName = Describe.BlockName(tr, br);
+                            var bName = Describe.BlockName(br, tr);
                             inserts[bName] = inserts.TryGetValue(bName, out var c) ? c + 1 : 1;
                         }
                     }

@@ -101,7 +101,7 @@ public sealed class RevitNormativeHost : INormativeHost
             return binding;
         }, ct);
 
-    public Task<(string pathName, string documentId)> DocumentIdentityAsync(string projectKey, CancellationToken ct)
+    public Task<(string PathName, string DocumentId)> DocumentIdentityAsync(string projectKey, CancellationToken ct)
         => _dispatcher.InvokeAsync(app =>
         {
             var doc = Find(app, projectKey);

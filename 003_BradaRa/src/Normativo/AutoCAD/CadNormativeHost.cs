@@ -5,6 +5,7 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Runtime;
+using Exception = System.Exception;
 using BradaRa.Agent;
 using BradaRa.Agent.Normativo;
 using BradaRa.Infrastructure;
@@ -50,7 +51,7 @@ public sealed class CadNormativeHost : INormativeHost
             }
             tr.Commit();
             return binding;
-        }, writeAccess: false, ct);
+        }, write: false, ct);
 
     public Task<ProjectBinding> WriteBindingAsync(string projectKey, ProjectBinding binding, CancellationToken ct) =>
         _dispatcher.InvokeAsync(doc =>
@@ -74,11 +75,11 @@ public sealed class CadNormativeHost : INormativeHost
             }
             tr.Commit();
             return binding;
-        }, writeAccess: true, ct);
+        }, write: true, ct);
 
     // --- Identidade ---
 
-    public Task<(string FileName, string DocumentGuid)> DocumentIdentityAsync(string projectKey, CancellationToken ct) =>
+    public Task<(string PathName, string DocumentId)> DocumentIdentityAsync(string projectKey, CancellationToken ct) =>
         _dispatcher.InvokeAsync(doc =>
         {
             Document active = Active(doc, projectKey);
@@ -86,7 +87,7 @@ public sealed class CadNormativeHost : INormativeHost
             string fileName = active.IsNamedDrawing ? active.Name : string.Empty;
             string guid = active.Database.FingerprintGuid.Trim('{', '}');
             return (fileName, guid);
-        }, writeAccess: false, ct);
+        }, write: false, ct);
 
     private static Document Active(Document doc, string projectKey)
     {
@@ -158,7 +159,7 @@ public sealed class CadNormativeHost : INormativeHost
             c.Notes.Add("Contam polilinhas, hachuras, círculos e linhas do espaço do modelo. Textos não são interpretados.");
             tr.Commit();
             return c;
-        }, writeAccess: false, ct);
+        }, write: false, ct);
 
     private static string BlockName(Transaction tr, BlockReference br)
     {
@@ -447,7 +448,7 @@ public sealed class CadNormativeHost : INormativeHost
 
             Point2 At(Point2d p) => new(Math.Round(p.X * factor, 6), Math.Round(p.Y * factor, 6));
             Point2 Pt3(Point3d p) => new(Math.Round(p.X * factor, 6), Math.Round(p.Y * factor, 6));
-        }, writeAccess: false, ct);
+        }, write: false, ct);
 
     private static IEnumerable<Point2d> PolylinePoints(Polyline pl) =>
         BulgePoints([.. Enumerable.Range(0, pl.NumberOfVertices)
@@ -524,7 +525,7 @@ public sealed class CadNormativeHost : INormativeHost
             if (extents is { } ext)
                 Cad.ZoomTo(doc.Editor, ext);
             return null;
-        }, writeAccess: true, CancellationToken.None);
+        }, write: true, CancellationToken.None);
 
     // --- Correção assistida ---
 
@@ -557,7 +558,7 @@ public sealed class CadNormativeHost : INormativeHost
                 After = $"polilinha fechada, {pl.NumberOfVertices} vértices",
                 Message = "Use Desfazer (U) para reverter.",
             };
-        }, writeAccess: true, ct);
+        }, write: true, ct);
 
     // --- Sincronização ---
 
