@@ -46,7 +46,7 @@ public sealed class ToolArgs
     public int Int(string name, int defaultValue)
         => Has(name) ? (int)Math.Round(ToDouble(Root.GetProperty(name), name)) : defaultValue;
 
-    public bool Bool(string name, bool defaultValue)
+    public bool Bool(string name, bool defaultValue = false)
     {
         if (!Has(name)) return defaultValue;
         var v = Root.GetProperty(name);

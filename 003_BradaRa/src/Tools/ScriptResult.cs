@@ -9,7 +9,7 @@ using Autodesk.AutoCAD.Geometry;
 /// <summary>Safe conversion of the variable the script returns (objects with handles, points with rounding, etc.).</summary>
 internal static class ScriptResult
 {
-    public static object Simplify(object value, int depth)
+    public static object Simplify(object value, int depth = 0)
     {
         if (value is null)
         {
