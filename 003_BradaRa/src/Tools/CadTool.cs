@@ -164,7 +164,7 @@ namespace BradaRa.Tools
             return (int)Math.Round(ToDouble(Root.GetProperty(name), name));
         }
 
-        public bool Bool(string name, bool defaultValue)
+        public bool Bool(string name, bool defaultValue = false)
         {
             if (!Has(name)) return defaultValue;
             var e = Root.GetProperty(name);
