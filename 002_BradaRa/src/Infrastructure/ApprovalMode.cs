@@ -1,4 +1,3 @@
-using Autodesk.Revit.DB;
 
 namespace BradaRa.Infrastructure
 {

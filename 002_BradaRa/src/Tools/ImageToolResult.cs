@@ -1,5 +1,4 @@
 using System.Text.Json;
-using Autodesk.Revit.UI;
 using BradaRa.Agent;
 using BradaRa.Infrastructure;
 namespace BradaRa.Tools;

@@ -8,10 +8,6 @@ using BradaRa.Infrastructure;
 
 namespace BradaRa.Tools;
 
-public sealed record ApprovalText(string Title, string Details, string? Code = null);
-
-public sealed class ToolException(string message) : Exception(message);
-
 public sealed class RevitToolHost : IConversationTools, IToolHost
 {
     private static readonly JsonSerializerOptions JsonOptions = new()

@@ -9,4 +9,8 @@ namespace BradaRa.Tools
         /// <summary>Executa código arbitrário com a API completa.</summary>
         RunsCode
     }
+
+    public sealed record ApprovalText(string Title, string Details, string? Code = null);
+
+    public sealed class ToolException(string message) : System.Exception(message);
 }

@@ -1,7 +1,6 @@
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.DatabaseServices;
 using BradaRa.Agent;
-using BradaRa.AutoCAD;
 
 namespace BradaRa.Tools;
 
