@@ -27,8 +27,8 @@ public sealed class CleanModelTool : RevitTool
         "IMPORTADOS (os vinculados ficam) e só deve ser usada quando o usuário pedir explicitamente. " +
         "O usuário sempre vê uma prévia e aprova antes. Pode ser desfeito pelo painel ou com Ctrl+Z.";
 
-    public override Dictionary<string, object?> Schema => Strs.Obj(
-        Strs.Req("actions", Strs.Arr(Strs.Str("Ação de limpeza.", Purge, UnplacedRooms, ImportedCad),
+    public override Dictionary<string, object?> Schema => S.Obj(
+        S.Req("actions", S.Arr(S.Str("Ação de limpeza.", Purge, UnplacedRooms, ImportedCad),
             "Ações a executar.", min: 1)));
 
     public override ApprovalText DescribeForApproval(ToolContext context, ToolArgs args)

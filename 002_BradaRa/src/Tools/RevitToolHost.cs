@@ -134,7 +134,7 @@ public sealed class RevitToolHost : IConversationTools, IToolHost
             described.Title,
             described.Details,
             described.Code,
-            RememberableAsStop: tool.Risk == ToolRisk.Modifies && !tool.AlwaysConfirm);
+            allowBulkApproval: tool.Risk == ToolRisk.Modifies && !tool.AlwaysConfirm);
     }
 
     public async Task<ToolOutcome> ExecuteAsync(string toolName, JsonElement input, CancellationToken cancellationToken)

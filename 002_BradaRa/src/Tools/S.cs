@@ -41,10 +41,10 @@ public static class S
     public static Dictionary<string, object?> Any(string description)
         => new() { ["type"] = new[] { "string", "number", "boolean" }, ["description"] = description };
 
-    public static Dictionary<string, object?> Arr(Dictionary<string, object?> items, string description, int? minItems = null, int? maxItems = null)
+    public static Dictionary<string, object?> Arr(Dictionary<string, object?> items, string description, int? min = null, int? maxItems = null)
     {
         var s = new Dictionary<string, object?> { ["type"] = "array", ["items"] = items, ["description"] = description };
-        if (minItems is { } mn) s["minItems"] = mn;
+        if (min is { } mn) s["minItems"] = mn;
         if (maxItems is { } mx) s["maxItems"] = mx;
         return s;
     }

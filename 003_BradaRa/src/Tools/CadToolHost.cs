@@ -82,13 +82,13 @@ public sealed class CadToolHost : IConversationTools, IToolHost
     {
         if (!_tools.TryGetValue(toolName, out var tool)) return null;
         var settings = _settings();
-        if (tool.Risk == ToolRisk.ReadsDocument) return null;
+        if (tool.Risk == ToolRisk.ReadOnly) return null;
         if (settings.ReadOnlyMode) return null; // sem alterações: a própria ferramenta recusa e o agente explica no chat
 
         var ask = tool.AlwaysConfirm || settings.ApprovalMode switch
         {
             ApprovalMode.EachChange => true,
-            ApprovalMode.DeletionsAndCode => tool.Risk is ToolRisk.Deletes or ToolRisk.RunsCode,
+            ApprovalMode.DeletionsAndCode => tool.Risk is ToolRisk.Destructive or ToolRisk.RunsCode,
             _ => false
         };
         if (!ask) return null;
@@ -101,7 +101,7 @@ public sealed class CadToolHost : IConversationTools, IToolHost
             catch (Exception e) { return new ApprovalText(tool.DisplayName, $"(Não foi possível montar a descrição detalhada: {e.Message})\n\n{Approval.PrettyJson(args.Root)}", null); }
         }, write: false, cancellationToken).ConfigureAwait(true);
 
-        return new ApprovalRequest(title, details, code, AlreadyPrepared: tool.Risk == ToolRisk.Modifies && !tool.AlwaysConfirm);
+        return new ApprovalRequest(title, details, code, allowBulkApproval: tool.Risk == ToolRisk.Modifies && !tool.AlwaysConfirm);
     }
 
     public async Task<ToolOutcome> ExecuteAsync(string toolName, JsonElement input, CancellationToken cancellationToken)
@@ -114,7 +114,7 @@ public sealed class CadToolHost : IConversationTools, IToolHost
             return await RunAsync(asyncTool, input, cancellationToken).ConfigureAwait(true);
 
         // Ferramentas que alteram o desenho: garante antes a marca de retrocesso da solicitação
-        if (tool.Risk != ToolRisk.ReadsDocument && !_settings().ReadOnlyMode)
+        if (tool.Risk != ToolRisk.ReadOnly && !_settings().ReadOnlyMode)
             await PrepareUndoAsync(cancellationToken).ConfigureAwait(true);
 
         return await _dispatcher.InvokeAsync(doc => Run(tool, doc, input), tool.NeedsWriteLock, cancellationToken).ConfigureAwait(true);
@@ -141,7 +141,7 @@ public sealed class CadToolHost : IConversationTools, IToolHost
     /// <summary>Uma ferramenta assíncrona (render de imagem), no ambiente próprio: entre as chamadas de AutoCAD ele se liberta, e o painel fica livre; o comando de agrupamento no desenho acompanha o retrocesso como as outras ferramentas de alteração.</summary>
     private async Task<ToolOutcome> RunAsync(AsyncCadTool tool, JsonElement input, CancellationToken cancellationToken)
     {
-        if (tool.Risk != ToolRisk.ReadsDocument && _settings().ReadOnlyMode)
+        if (tool.Risk != ToolRisk.ReadOnly && _settings().ReadOnlyMode)
             return ToolOutcome.Error(ReadOnlyModeMessage);
 
         var context = new AsyncCadContext(_settings(), _project.Title, async (write, body, token) =>
@@ -176,7 +176,7 @@ public sealed class CadToolHost : IConversationTools, IToolHost
     private ToolOutcome Run(CadTool tool, Document? doc, JsonElement input)
     {
         var ctx = new CadContext(doc);
-        var isWrite = tool.Risk != ToolRisk.ReadsDocument;
+        var isWrite = tool.Risk != ToolRisk.ReadOnly;
 
         if (tool.RequiresDocument && doc is null)
             return ToolOutcome.Error("Nenhum desenho aberto no AutoCAD. Peça ao usuário para abrir ou criar um desenho.");

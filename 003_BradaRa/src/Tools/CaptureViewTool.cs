@@ -41,6 +41,6 @@ public sealed class CaptureViewTool : CadTool
             ["image_px"] = new[] { width, height },
             ["units"] = Cad.UnitsName(ctx.Db.Insunits),
         };
-        return new ImageToolResult(data, new ToolImage("image/jpeg", ImageFiles.ToJpeg(jpeg, 1024, 80), "Captura da vista atual do AutoCAD:"));
+        return new ImageToolResult(data, [new ToolImage("image/jpeg", ImageFiles.ToJpeg(jpeg, 1024, 80), "Captura da vista atual do AutoCAD:")]);
     }
 }
