@@ -186,6 +186,21 @@ public static class Cad
         return id;
     }
 
+    /// <summary>Estilo de texto pelo nome, ou o corrente (TEXTSTYLE) sem nome.</summary>
+    public static ObjectId TextStyle(Database db, Transaction tr, string? name) =>
+        Style((SymbolTable)tr.GetObject(db.TextStyleTableId, OpenMode.ForRead), name, db.Textstyle, "Estilo de texto");
+
+    /// <summary>Estilo de cota pelo nome, ou o corrente (DIMSTYLE) sem nome.</summary>
+    public static ObjectId DimStyle(Database db, Transaction tr, string? name) =>
+        Style((SymbolTable)tr.GetObject(db.DimStyleTableId, OpenMode.ForRead), name, db.Dimstyle, "Estilo de cota");
+
+    private static ObjectId Style(SymbolTable table, string? name, ObjectId current, string what)
+    {
+        if (string.IsNullOrWhiteSpace(name)) return current;
+        if (!table.Has(name)) throw new ToolException($"{what} não encontrado: {name}.");
+        return table[name];
+    }
+
     /// <summary>Registro existente com esse nome; ressuscita um registro apagado.</summary>
     public static ObjectId? Existing(SymbolTable table, Transaction tr, string name)
     {

@@ -8,10 +8,10 @@ namespace BradaRa.Tools
         public static Dictionary<string, object> Point(string description)
             => S.Arr(new Dictionary<string, object> { ["type"] = "number" },
                      description + " Formato [x, y] ou [x, y, z], nas unidades do desenho.",
-                     minItems: 2, maxItems: 3);
+                     min: 2, maxItems: 3);
 
         public static Dictionary<string, object> Points(string description, int minItems = 2)
-            => S.Arr(Point("Ponto."), description, minItems: minItems);
+            => S.Arr(Point("Ponto."), description, min: minItems);
 
         public static Dictionary<string, object> Handles(string description)
             => S.Arr(new Dictionary<string, object> { ["type"] = "string" },

@@ -20,7 +20,7 @@ public sealed class CleanDrawingTool : CadTool
         "delete_empty_texts (textos vazios). Não remove nada em uso.";
 
     public override Dictionary<string, object> Schema => S.Obj(
-        S.Req("actions", S.Arr(S.Str("Ação.", Actions), minItems: 1, description: "Ações de limpeza.")));
+        S.Req("actions", S.Arr(S.Str("Ação.", Actions), min: 1, description: "Ações de limpeza.")));
 
     public override ApprovalText DescribeForApproval(CadContext ctx, ToolArgs args) => ctx.Read(tr =>
     {

@@ -19,7 +19,7 @@ public sealed class CreateLayersTool : CadTool
             S.Opt("linetype", S.Str("Tipo de linha (padrão CONTINUOUS).")),
             S.Opt("lineweight", S.Any("Espessura em mm (ex.: 0.25) ou default.")),
             S.Opt("plot", S.Bool("Se a camada é impressa (padrão true).")),
-            S.Opt("description", S.Str("Descrição."))), "Camadas a criar.", minItems: 1)),
+            S.Opt("description", S.Str("Descrição."))), "Camadas a criar.", min: 1)),
         S.Opt("make_current", S.Str("Nome de uma camada (nova ou existente) para tornar a camada atual.")));
 
     public override ApprovalText DescribeForApproval(CadContext ctx, ToolArgs args)

@@ -116,6 +116,22 @@ internal static class Purgeable
         return (degenerate, empty);
     }
 
+    /// <summary>Registered applications that nothing references (ACAD itself is kept).</summary>
+    public static List<Item> UnusedRegApps(Database db, Transaction tr)
+    {
+        var candidates = new Dictionary<ObjectId, Item>();
+        var table = (RegAppTable)tr.GetObject(db.RegAppTableId, OpenMode.ForRead);
+        foreach (ObjectId id in table)
+        {
+            var rec = (RegAppTableRecord)tr.GetObject(id, OpenMode.ForRead);
+            if (rec.IsDependent || rec.Name.Equals("ACAD", StringComparison.OrdinalIgnoreCase)) continue;
+            candidates[id] = new Item(id, "aplicativo registrado", rec.Name);
+        }
+        var ids = new ObjectIdCollection(candidates.Keys.ToArray());
+        db.Purge(ids);
+        return ids.Cast<ObjectId>().Select(id => candidates[id]).ToList();
+    }
+
     /// <summary>Entries of a named-object dictionary (e.g. ACDB_DETAILVIEWSTYLE) directly under NOD; 0 if absent.</summary>
     public static int DictionaryCount(Database db, Transaction tr, string key)
     {
@@ -244,5 +260,30 @@ public sealed class AnalyzeDrawingHealthTool : CadTool
         foreach (ObjectId id in tt)
             if (((BlockTableRecord)tr.GetObject(id, OpenMode.ForRead)).IsAnonymous) n++;
         return n;
+    }
+}
+
+/// <summary>Referências externas e imagens do desenho, para o diagnóstico.</summary>
+internal static class Db
+{
+    public static object Xrefs(Database db, Transaction tr)
+    {
+        var bt = (BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForRead);
+        var list = bt.Cast<ObjectId>().Select(id => (BlockTableRecord)tr.GetObject(id, OpenMode.ForRead))
+            .Where(r => r.IsFromExternalReference)
+            .Select(r => new { nome = r.Name, caminho = r.PathName, resolvida = r.XrefStatus == XrefStatus.Resolved })
+            .ToList();
+        return new { total = list.Count, nao_resolvidas = list.Count(x => !x.resolvida), lista = list.Take(30).ToList() };
+    }
+
+    public static object Images(Database db, Transaction tr)
+    {
+        var dictId = RasterImageDef.GetImageDictionary(db);
+        var list = new List<object>();
+        if (!dictId.IsNull)
+            foreach (var entry in (DBDictionary)tr.GetObject(dictId, OpenMode.ForRead))
+                if (tr.GetObject(entry.Value, OpenMode.ForRead) is RasterImageDef def)
+                    list.Add(new { nome = entry.Key, arquivo = def.SourceFileName, existe = File.Exists(def.SourceFileName) });
+        return new { total = list.Count, lista = list.Take(30).ToList() };
     }
 }
