@@ -208,7 +208,7 @@ internal static class RenderSupport
         return renders;
     }
 
-    public static void WriteInfo(string path, IEnumerable<(string Label, string? Value)> lines)
+    public static void WriteInfo(string path, params IEnumerable<(string Label, string? Value)> lines)
     {
         try
         {
