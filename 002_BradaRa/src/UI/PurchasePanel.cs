@@ -511,7 +511,7 @@ internal sealed class PurchasePanel : StackPanel
         catch (Exception ex)
         {
             AgentLog.Info("Espera do pagamento interrompida: " + ex.Message);
-            result = new PurchaseWatchResult(PurchaseWatchOutcome.GaveUp, null);
+            result = new PurchaseWatchResult(PurchaseWatchOutcome.TimedOut, null);
         }
 
         // Se o cliente já trocou de página (ou saiu), o resultado some quieto.
@@ -524,9 +524,9 @@ internal sealed class PurchasePanel : StackPanel
         _wait.Visibility = Visibility.Collapsed;
         _invoice.Visibility = Visibility.Collapsed;
 
-        if (result.Outcome != PurchaseWatchOutcome.GaveUp && result.Snapshot is { } after)
+        if (result.Outcome != PurchaseWatchOutcome.TimedOut && result.Snapshot is { } after)
         {
-            var doneText = result.Outcome == PurchaseWatchOutcome.PlanReady
+            var doneText = result.Outcome == PurchaseWatchOutcome.PlanOnly
                 ? "Plano ativado. O saldo entra em instantes; atualize a página se não aparecer."
                 : PurchasePageModel.Paid(after.BalanceCents);
             _invoiceUrl = null;
