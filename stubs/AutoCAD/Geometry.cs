@@ -388,3 +388,6 @@ public sealed class DoubleCollection : IEnumerable<double>
 
     IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 }
+
+/// <summary>An origin with two axis vectors; the raster image's placement and size.</summary>
+public readonly record struct CoordinateSystem3d(Point3d Origin, Vector3d Xaxis, Vector3d Yaxis);

@@ -186,6 +186,13 @@ public sealed class RasterImageDef : DBObject
     /// <summary>The image dictionary of the drawing, or null when it has none.</summary>
     public static ObjectId GetImageDictionary(Database database) => database.NamedEntry("ACAD_IMAGE_DICT");
 
+    /// <summary>Creates the image dictionary under the named objects dictionary.</summary>
+    public static ObjectId CreateImageDictionary(Database database)
+    {
+        var nod = (DBDictionary)database.NamedObjectsDictionaryId.Resolve()!;
+        return nod.Contains("ACAD_IMAGE_DICT") ? nod.GetAt("ACAD_IMAGE_DICT") : nod.SetAtInternal("ACAD_IMAGE_DICT", new DBDictionary());
+    }
+
     internal override string DxfName => "IMAGEDEF";
 }
 
@@ -219,4 +226,37 @@ public sealed class ObjectContextManager
     /// <summary>The named collection (annotation scales are "ACDB_ANNOTATIONSCALES"), or null.</summary>
     public ObjectContextCollection? GetContextCollection(string collectionName) =>
         _collections.TryGetValue(collectionName, out var collection) ? collection : null;
+}
+
+/// <summary>
+/// The layouts of the active drawing. A layout created here gets its paper-space block at once;
+/// the stand-in does not roll layout creation back with a transaction.
+/// </summary>
+public sealed class LayoutManager
+{
+    public static LayoutManager Current { get; } = new();
+
+    private static Database Db => Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument?.Database
+        ?? throw new Runtime.Exception(ErrorStatus.InvalidContext);
+
+    private static DBDictionary Layouts => (DBDictionary)Db.LayoutDictionaryId.Resolve()!;
+
+    public bool LayoutExists(string name) => Layouts.Contains(name);
+
+    public ObjectId GetLayoutId(string name) => Layouts.Contains(name) ? Layouts.GetAt(name) : ObjectId.Null;
+
+    public ObjectId CreateLayout(string name)
+    {
+        if (LayoutExists(name)) throw new Runtime.Exception(ErrorStatus.DuplicateKey);
+        var db = Db;
+        var blocks = (BlockTable)db.BlockTableId.Resolve()!;
+        var block = new BlockTableRecord();
+        block.SetNameInternally("*Paper_Space" + Layouts.Count);
+        var blockId = blocks.AddInternal(block);
+        var layout = new Layout(name, false, Layouts.Count, new Point2d(297, 210));
+        var layoutId = Layouts.SetAtInternal(name, layout);
+        layout.SetBlock(blockId);
+        block.SetLayout(layoutId);
+        return layoutId;
+    }
 }

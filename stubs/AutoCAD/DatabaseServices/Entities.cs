@@ -751,6 +751,32 @@ public class RasterImage : Entity
         }
     }
 
+    private CoordinateSystem3d _orientation = new(Point3d.Origin, new Vector3d(1, 0, 0), new Vector3d(0, 1, 0));
+
+    /// <summary>Lower-left corner and the two edge vectors (width, height) of the placed image.</summary>
+    public CoordinateSystem3d Orientation
+    {
+        get => _orientation;
+        set
+        {
+            Modifying();
+            _orientation = value;
+        }
+    }
+
+    internal override IEnumerable<Point3d[]> Outline()
+    {
+        var o = _orientation;
+        yield return [o.Origin, o.Origin + o.Xaxis, o.Origin + o.Xaxis + o.Yaxis, o.Origin + o.Yaxis, o.Origin];
+    }
+
+    private protected override void Transform(Matrix3d m)
+    {
+        var o = _orientation;
+        var origin = o.Origin.TransformBy(m);
+        _orientation = new CoordinateSystem3d(origin, (o.Origin + o.Xaxis).TransformBy(m) - origin, (o.Origin + o.Yaxis).TransformBy(m) - origin);
+    }
+
     internal override string DxfName => "IMAGE";
 }
 
