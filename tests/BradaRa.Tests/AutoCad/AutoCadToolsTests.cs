@@ -1,0 +1,38 @@
+using System.Text.Json;
+using Autodesk.AutoCAD.ApplicationServices;
+using Autodesk.AutoCAD.DatabaseServices;
+using BradaRa.Tools;
+using Xunit;
+using CadApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
+
+namespace BradaRa.Tests.AutoCad;
+
+/// <summary>The AutoCAD core's tools on the stand-in drawing (no WPF in the path).</summary>
+public sealed class AutoCadToolsTests : IDisposable
+{
+    private readonly Document _doc = CadApp.DocumentManager.Add("acad.dwt");
+
+    public void Dispose() => _doc.CloseAndDiscard();
+
+    private object Run(CadTool tool, string json) =>
+        tool.Execute(new CadContext(_doc), new ToolArgs(JsonDocument.Parse(json).RootElement));
+
+    private List<Entity> ModelEntities()
+    {
+        using var tr = _doc.Database.TransactionManager.StartTransaction();
+        var space = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(_doc.Database), OpenMode.ForRead);
+        return space.Cast<ObjectId>().Select(id => (Entity)tr.GetObject(id, OpenMode.ForRead)).ToList();
+    }
+
+    [Fact]
+    public void Drawn_lines_land_in_model_space_on_their_layer()
+    {
+        Run(new CreateLayersTool(), """{"layers":[{"name":"PAREDES","color":"1"}]}""");
+        Run(new DrawLinesTool(), """{"lines":[{"start":[0,0],"end":[5,0]},{"start":[5,0],"end":[5,3]}],"layer":"PAREDES"}""");
+
+        var lines = ModelEntities().OfType<Line>().ToList();
+        Assert.Equal(2, lines.Count);
+        Assert.All(lines, l => Assert.Equal("PAREDES", l.Layer));
+        Assert.Equal(8, lines.Sum(l => l.Length), 6);
+    }
+}
