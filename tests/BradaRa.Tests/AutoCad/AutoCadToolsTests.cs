@@ -35,4 +35,20 @@ public sealed class AutoCadToolsTests : IDisposable
         Assert.All(lines, l => Assert.Equal("PAREDES", l.Layer));
         Assert.Equal(8, lines.Sum(l => l.Length), 6);
     }
+
+    [Fact]
+    public void A_hatch_covers_its_boundary_and_the_safe_cleanup_removes_only_unused_layers()
+    {
+        Run(new CreateHatchesTool(), """{"hatches":[{"boundary":[[0,0],[4,0],[4,2],[0,2]]}]}""");
+        Assert.Equal(8, Assert.Single(ModelEntities().OfType<Hatch>()).Area, 6);
+
+        Run(new CreateLayersTool(), """{"layers":[{"name":"SOBRA"},{"name":"USADA"}]}""");
+        Run(new DrawLinesTool(), """{"lines":[{"start":[0,0],"end":[1,0]}],"layer":"USADA"}""");
+        Run(new CleanDrawingTool(), """{"actions":["purge_unused"]}""");
+
+        using var tr = _doc.Database.TransactionManager.StartTransaction();
+        var layers = (LayerTable)tr.GetObject(_doc.Database.LayerTableId, OpenMode.ForRead);
+        Assert.True(layers["SOBRA"].IsErased);
+        Assert.False(layers["USADA"].IsErased);
+    }
 }
