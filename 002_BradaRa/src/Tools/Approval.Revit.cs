@@ -19,4 +19,8 @@ public static partial class Approval
     public static string ByCategory(Document doc, IEnumerable<ElementId> ids) => string.Join(", ", ids
         .Select(id => doc.GetElement(id)?.Category?.Name ?? "Outros")
         .GroupBy(c => c).OrderByDescending(g => g.Count()).Select(g => $"{g.Count()} {g.Key}"));
+
+    /// <summary>Área do polígono em planta (pontos em pés), em m², sempre positiva.</summary>
+    public static double AreaM2(IReadOnlyList<XYZ> points) => Units.SquareFeetToSquareMeters(Math.Abs(
+        points.Select((p, i) => p.X * points[(i + 1) % points.Count].Y - points[(i + 1) % points.Count].X * p.Y).Sum() / 2));
 }

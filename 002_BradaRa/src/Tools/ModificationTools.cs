@@ -21,7 +21,7 @@ public sealed class SetParametersTool : RevitTool
     public override Dictionary<string, object?> Schema => S.Obj(S.Req("changes", S.Arr(S.ObjItem(
         S.Req("element_id", S.Int("Id do elemento ou tipo.")),
         S.Req("parameter", S.Str("Nome do parâmetro ou BuiltInParameter.")),
-        S.Req("value", S.Any("Novo valor."))), "Alterações.", minItems: 1)));
+        S.Req("value", S.Any("Novo valor."))), "Alterações.", min: 1)));
 
     public override ApprovalText DescribeForApproval(ToolContext ctx, ToolArgs args)
     {

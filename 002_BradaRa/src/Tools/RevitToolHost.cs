@@ -91,7 +91,7 @@ public sealed class RevitToolHost : IConversationTools, IToolHost
     public async Task<ApprovalRequest?> GetApprovalRequestAsync(
         string toolName, JsonElement input, CancellationToken cancellationToken)
     {
-        if (!_tools.TryGetValue(toolName, out var tool) || tool.Risk == ToolRisk.Safe)
+        if (!_tools.TryGetValue(toolName, out var tool) || tool.Risk == ToolRisk.ReadOnly)
         {
             return null;
         }
@@ -107,7 +107,7 @@ public sealed class RevitToolHost : IConversationTools, IToolHost
             || settings.ApprovalMode switch
             {
                 ApprovalMode.EachChange => true,
-                ApprovalMode.DeletionsAndCode => tool.Risk is ToolRisk.Deletes or ToolRisk.ExecutesCode,
+                ApprovalMode.DeletionsAndCode => tool.Risk is ToolRisk.Destructive or ToolRisk.RunsCode,
                 _ => false,
             };
         if (!needsApproval)
@@ -157,7 +157,7 @@ public sealed class RevitToolHost : IConversationTools, IToolHost
     private async Task<ToolOutcome> RunAsync(
         AsyncRevitTool tool, JsonElement input, CancellationToken cancellationToken)
     {
-        if (tool.Risk != ToolRisk.Safe && _settings().ReadOnlyMode)
+        if (tool.Risk != ToolRisk.ReadOnly && _settings().ReadOnlyMode)
         {
             return ToolOutcome.Error(ReadOnlyModeMessage);
         }
@@ -210,14 +210,14 @@ public sealed class RevitToolHost : IConversationTools, IToolHost
         }
         // Camada de segurança, independente da sugestão no system prompt: com o modo
         // somente-consulta ligado, nenhuma ferramenta que altera o modelo é executada.
-        if (tool.Risk != ToolRisk.Safe && _settings().ReadOnlyMode)
+        if (tool.Risk != ToolRisk.ReadOnly && _settings().ReadOnlyMode)
         {
             return ToolOutcome.Error(ReadOnlyModeMessage);
         }
         // Guarda de projeto: efeitos no Revit nunca caem no projeto de outra conversa.
         // Consultas sem documento (get_project_info) seguem passando.
         if (context.UiDoc is not null
-            && (tool.RequiresDocument || tool.Risk != ToolRisk.Safe)
+            && (tool.RequiresDocument || tool.Risk != ToolRisk.ReadOnly)
             && WrongProject(context) is { } wrong)
         {
             return ToolOutcome.Error(wrong);

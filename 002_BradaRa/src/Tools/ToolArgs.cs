@@ -135,7 +135,7 @@ public sealed class ToolArgs
         return v.EnumerateArray().Select((e, i) => ToPoint(e, $"{name}[{i}]", defaultZMeters)).ToList();
     }
 
-    internal static XYZ ToPoint(JsonElement e, string name, double defaultZMeters)
+    internal static XYZ ToPoint(JsonElement e, string name, double defaultZMeters = 0d)
     {
         double[] c;
         if (e.ValueKind == JsonValueKind.Array)

@@ -16,7 +16,7 @@ public sealed class CreateViewsTool : RevitTool
             S.Req("kind", S.Str("Tipo de vista.", "floor_plan", "ceiling_plan", "structural_plan", "3d")),
             S.Opt("level", S.Str("Nível (obrigatório para plantas).")),
             S.Opt("name", S.Str("Nome da vista.")))
-            , "Vistas a criar.", minItems: 1)));
+            , "Vistas a criar.", min: 1)));
 
     public override ApprovalText DescribeForApproval(ToolContext ctx, ToolArgs args)
     {
