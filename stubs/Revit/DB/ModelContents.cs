@@ -293,6 +293,79 @@ public class ImageInstance : Element
         InitOwnerView(view.Id);
         document.Seed(this);
     }
+
+    private ImageInstance(Document document, ImageType type, View view, XYZ location)
+        : base(document, BuiltInCategory.OST_RasterImages, type.Name)
+    {
+        InitOwnerView(view.Id);
+        TypeIdOf = type.Id;
+        PlacedAt = location;
+    }
+
+    internal ElementId TypeIdOf { get; }
+
+    /// <summary>Lower-left corner on the view (the stand-in places by the bottom-left box corner).</summary>
+    public XYZ PlacedAt { get; }
+
+    /// <summary>Width on the view, in feet.</summary>
+    public double Width { get; set; } = 1;
+
+    public static ImageInstance Create(Document document, View view, ElementId imageTypeId, ImagePlacementOptions options)
+    {
+        var type = document.GetElement(imageTypeId) as ImageType
+            ?? throw new Exceptions.ArgumentException($"{imageTypeId} is not an image type.");
+        var image = new ImageInstance(document, type, view, options.Location);
+        document.Add(image);
+        return image;
+    }
+}
+
+public enum ImageTypeSource { Import, Link }
+
+public enum BoxPlacement { BottomLeft, Center }
+
+public class ImageTypeOptions
+{
+    public ImageTypeOptions(string path, bool useRelativePath, ImageTypeSource sourceType)
+    {
+        Path = path;
+        SourceType = sourceType;
+    }
+
+    public string Path { get; }
+
+    public ImageTypeSource SourceType { get; }
+}
+
+public class ImagePlacementOptions
+{
+    public ImagePlacementOptions(XYZ location, BoxPlacement placementPoint)
+    {
+        Location = location;
+        PlacementPoint = placementPoint;
+    }
+
+    public XYZ Location { get; }
+
+    public BoxPlacement PlacementPoint { get; }
+}
+
+/// <summary>An image file loaded into the project.</summary>
+public class ImageType : ElementType
+{
+    private ImageType(Document document, string path)
+        : base(document, BuiltInCategory.OST_RasterImages, "Imagem", System.IO.Path.GetFileName(path)) => Path = path;
+
+    public string Path { get; }
+
+    public static ImageType Create(Document document, ImageTypeOptions options)
+    {
+        if (!System.IO.File.Exists(options.Path))
+            throw new Exceptions.ArgumentException($"The file {options.Path} does not exist.");
+        var type = new ImageType(document, options.Path);
+        document.Add(type);
+        return type;
+    }
 }
 
 /// <summary>An instance of a linked project.</summary>
