@@ -12,46 +12,15 @@ using System.Text.RegularExpressions;
 using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.CSharp;
 using Microsoft.CodeAnalysis.Emit;
-using Application = Autodesk.AutoCAD.ApplicationServices.Application;
 
 /// <summary>
 /// Compilation of the code the model runs via execute_script with the Roslyn compiler.
 /// </summary>
-internal static class ScriptCompiler
+internal static partial class ScriptCompiler
 {
     private static readonly Regex UsingDirective = new(
         @"^\s*using\s+(static\s+)?[A-Za-z_][\w.]*(\s*=\s*[\w.<>, ]+)?\s*;\s*$",
         RegexOptions.Compiled);
-
-    private const string Header = """
-        using System;
-        using System.Collections.Generic;
-        using System.Linq;
-        using System.Text;
-        using Autodesk.AutoCAD.ApplicationServices;
-        using Autodesk.AutoCAD.Colors;
-        using Autodesk.AutoCAD.DatabaseServices;
-        using Autodesk.AutoCAD.EditorInput;
-        using Autodesk.AutoCAD.Geometry;
-        using Application = Autodesk.AutoCAD.ApplicationServices.Application;
-
-        """;
-
-    private const string ClassStart = """
-        public static class ClaudeScript
-        {
-            private static Database _db;
-            public static ObjectId Id(string handle) => _db.GetObjectId(false, new Handle(Convert.ToInt64(handle, 16)), 0);
-            public static double Rad(double degrees) => degrees * Math.PI / 180.0;
-            public static double Deg(double radians) => radians * 180.0 / Math.PI;
-            public static BlockTableRecord Ms(Transaction tr) => (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(_db), OpenMode.ForWrite);
-
-            public static object Run(Document doc, Database db, Editor ed, Transaction tr, StringBuilder output)
-            {
-                _db = db;
-        #line 1
-
-        """;
 
     private const string ClassEnd = """
 
@@ -117,7 +86,7 @@ internal static class ScriptCompiler
             throw new ToolException(
                 "Erros de compilação:\n" + string.Join("\n", errors) +
                 "\nLembrete: o código é o corpo de um método (sem declarar classes); " +
-                "variáveis: doc, db, ed, tr, output.");
+                "variáveis: " + Variables + ".");
         }
 
         assemblyStream.Position = 0;
@@ -187,9 +156,7 @@ internal static class ScriptCompiler
                 }
             }
         }
-        files.Add(typeof(Autodesk.AutoCAD.DatabaseServices.Database).Assembly.Location);
-        files.Add(typeof(Autodesk.AutoCAD.ApplicationServices.Document).Assembly.Location);
-        files.Add(typeof(Autodesk.AutoCAD.ApplicationServices.Application).Assembly.Location);
+        files.UnionWith(HostAssemblies());
         return files.Where(File.Exists).Select(p => (MetadataReference)MetadataReference.CreateFromFile(p)).ToList();
     }
 
