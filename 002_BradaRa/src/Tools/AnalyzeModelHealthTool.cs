@@ -151,7 +151,7 @@ public sealed class AnalyzeModelHealthTool : RevitTool
         if (args.Bool("include_unused", true))
         {
             var ids = doc.GetUnusedElements(new HashSet<ElementId>());
-            unused = new { count = ids.Count, byKind = CleanModelTool.GroupByKind(doc, ids, 15) };
+            unused = new { total = ids.Count, by_kind = CleanModelTool.GroupByKind(doc, ids, 15) };
             if (ids.Count >= 200)
                 findings.Add(new Finding("média", "Muitos elementos não utilizados", $"{ids.Count} famílias, tipos, materiais e outros elementos sem uso.",
                     "Rode a limpeza segura (equivale ao Limpar não utilizados do Revit).", "purge_unused"));

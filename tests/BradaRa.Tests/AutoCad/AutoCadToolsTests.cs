@@ -1,7 +1,9 @@
+extern alias acad;
+
 using System.Text.Json;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
-using BradaRa.Tools;
+using acad::BradaRa.Tools;
 using Xunit;
 using CadApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 

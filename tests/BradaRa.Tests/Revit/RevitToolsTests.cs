@@ -1,0 +1,106 @@
+extern alias revit;
+
+using System.Text.Json;
+using Autodesk.Revit.ApplicationServices;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Architecture;
+using Autodesk.Revit.UI;
+using BradaRa.Agent;
+using BradaRa.Agent.FreeTools;
+using revit::BradaRa.Infrastructure;
+using revit::BradaRa.Tools;
+using Xunit;
+
+namespace BradaRa.Tests.Revit;
+
+/// <summary>The Revit core's tools, free tools and undo on the stand-in model (no WPF in the path).</summary>
+public sealed class RevitToolsTests
+{
+    private static double Ft(double meters) => meters / 0.3048;
+
+    private readonly Document _doc;
+    private readonly RevitDispatcher _dispatcher = new();
+    private readonly ChangeTracker _tracker = new();
+    private readonly ProjectRef _project;
+    private readonly RevitToolHost _host;
+
+    public RevitToolsTests()
+    {
+        var app = new Application();
+        _doc = app.CreateDocument("Casa", "");
+        new WallType(_doc, "Genérica 20cm", Ft(0.2));
+        new FloorType(_doc, "Laje 15", Ft(0.15));
+        new ViewFamilyType(_doc, "Planta", ViewFamily.FloorPlan);
+        var beams = new Family(_doc, "Viga", BuiltInCategory.OST_StructuralFraming, FamilyPlacementType.CurveDrivenStructural);
+        new FamilySymbol(beams, "20x40");
+        var uiapp = new UIApplication(app);
+        _dispatcher.Initialize();
+        _tracker.Attach(new UIControlledApplication(uiapp));
+        uiapp.Activate(_doc);
+        _project = ProjectRef.From(_doc);
+        var settings = new PluginSettings { ApprovalMode = ApprovalMode.Automatic };
+        _host = new RevitToolHost(_dispatcher, () => settings, _tracker, _project);
+    }
+
+    private async Task<ToolOutcome> Run(string tool, string json) =>
+        await _host.ExecuteAsync(tool, JsonDocument.Parse(json).RootElement, CancellationToken.None);
+
+    private async Task Ok(string tool, string json)
+    {
+        var outcome = await Run(tool, json);
+        Assert.False(outcome.IsError, tool + ": " + outcome.Content);
+    }
+
+    private int Count<T>() where T : Element => new FilteredElementCollector(_doc).OfClass(typeof(T)).GetElementCount();
+
+    [Fact]
+    public async Task The_tools_build_query_change_and_undo_the_model()
+    {
+        var request = new RequestChanges(_project.Key, _project.Title);
+        _tracker.ActiveRequest = request;
+
+        await Ok("create_levels", """{"levels":[{"name":"Térreo","elevation_m":0},{"name":"Cobertura","elevation_m":3}]}""");
+        await Ok("create_walls", """{"polyline":[[0,0],[5,0],[5,4],[0,4]],"closed":true,"level":"Térreo","height_m":3}""");
+        await Ok("create_floor", """{"boundary":[[0,0],[5,0],[5,4],[0,4]],"level":"Térreo"}""");
+        await Ok("create_rooms", """{"level":"Térreo","all_enclosed":true,"rooms":[]}""");
+        await Ok("create_beams", """{"beam_type":"20x40","level":"Cobertura","beams":[{"start":[0,0],"end":[5,0]}]}""");
+        Assert.Equal(4, Count<Wall>());
+        Assert.Equal(1, Count<Floor>());
+        var room = Assert.Single(new FilteredElementCollector(_doc).OfCategory(BuiltInCategory.OST_Rooms).OfType<Room>());
+        Assert.Equal(20, room.Area * 0.3048 * 0.3048, 1);
+
+        var walls = await Run("query_elements", """{"category":"walls","level":"Térreo"}""");
+        Assert.Contains("\"total\":4", walls.Content.Replace(" ", ""));
+        var wall = new FilteredElementCollector(_doc).OfClass(typeof(Wall)).First();
+        await Ok("set_parameters", $$"""{"changes":[{"element_id":{{wall.Id.Value}},"parameter":"Mark","value":"W1"}]}""");
+        Assert.Equal("W1", wall.get_Parameter(BuiltInParameter.ALL_MODEL_MARK).AsString());
+        await Ok("create_sheet", """{"name":"Plantas","number":"A-01","views":[]}""");
+        Assert.Contains("A-01", (await Run("list_views", "{}")).Content);
+        await Ok("analyze_model_health", "{}");
+        Assert.True((await Run("create_walls", """{"walls":[{"start":[0,0],"end":[1,0]}],"level":"Mezanino"}""")).IsError);
+
+        string? undone = await new UndoService(_dispatcher, _tracker).UndoAsync(request, CancellationToken.None);
+        Assert.Null(undone);
+        Assert.Equal(0, Count<Wall>());
+        Assert.Equal(0, Count<Floor>());
+    }
+
+    [Fact]
+    public async Task The_free_tools_diagnose_summarize_and_clean_without_ai()
+    {
+        await Run("create_levels", """{"levels":[{"name":"Térreo","elevation_m":0}]}""");
+        IFreeToolsHost free = new RevitFreeToolsHost(_dispatcher, _tracker);
+
+        Assert.Contains("Térreo", await free.SummaryAsync(_project.Key, CancellationToken.None));
+        var plan = CleanupPlan.FromHealth(FreeHostKind.Revit, new FreeProject(_project.Key, _project.Title),
+            await free.RevisionAsync(_project.Key, CancellationToken.None),
+            await free.DiagnoseAsync(_project.Key, CancellationToken.None), DateTimeOffset.Now);
+        int types = new FilteredElementCollector(_doc).WhereElementIsElementType().GetElementCount();
+        await free.CleanAsync(_project.Key, plan.Approve(["purge_unused"]), plan.Revision, CancellationToken.None);
+        Assert.True(new FilteredElementCollector(_doc).WhereElementIsElementType().GetElementCount() < types);
+        await Assert.ThrowsAsync<FreeToolsException>(() =>
+            free.CleanAsync(_project.Key, ["purge_unused"], plan.Revision - 1, CancellationToken.None));
+
+        await Assert.ThrowsAsync<FreeToolsException>(() => free.SummaryAsync("outro-projeto", CancellationToken.None));
+    }
+}
