@@ -32,18 +32,6 @@ public sealed class AssistantTurnTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task A_turn_calls_the_named_tool_and_answers_from_its_result()
-    {
-        var tools = new WallTools();
-        var observer = new Recorder();
-
-        await NewAgent(tools).RunAsync("use criar_parede nome=P1", null, null, observer, default);
-
-        Assert.Equal("P1", tools.Created.Single());
-        Assert.Contains(observer.Texts, t => t.Contains("parede P1 criada"));
-    }
-
-    [Fact]
     public async Task A_paid_turn_without_balance_asks_and_stops_before_the_model()
     {
         var account = new AccountClient(_server.BaseUrl());

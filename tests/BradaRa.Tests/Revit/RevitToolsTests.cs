@@ -7,9 +7,11 @@ using Autodesk.Revit.DB.Architecture;
 using Autodesk.Revit.UI;
 using BradaRa.Agent;
 using BradaRa.Agent.FreeTools;
+using BradaRa.StubServer;
 using revit::BradaRa.Infrastructure;
 using revit::BradaRa.Tools;
 using Xunit;
+using Stub = BradaRa.StubServer.StubServer;
 
 namespace BradaRa.Tests.Revit;
 
@@ -102,5 +104,32 @@ public sealed class RevitToolsTests
             free.CleanAsync(_project.Key, ["purge_unused"], plan.Revision - 1, CancellationToken.None));
 
         await Assert.ThrowsAsync<FreeToolsException>(() => free.SummaryAsync("outro-projeto", CancellationToken.None));
+    }
+
+    [Fact]
+    public async Task An_assistant_turn_calls_a_revit_tool_through_the_sdk_and_answers_from_it()
+    {
+        await Ok("create_levels", """{"levels":[{"name":"Mezanino","elevation_m":1.5}]}""");
+        var server = Stub.Start();
+        try
+        {
+            var client = AiConnection.ForAccount(server.BaseUrl(), "token").CreateAnthropicClient();
+            var agent = new ClaudeAgent(new AgentOptions { SystemPrompt = "Assistente." }, _host, ClaudeAgent.CreateSender(client));
+            var texts = new List<string>();
+            await agent.RunAsync("use list_levels", null, null, new TextObserver(texts), CancellationToken.None);
+            Assert.Contains(texts, t => t.Contains("Mezanino"));
+        }
+        finally { await server.StopAsync(); }
+    }
+
+    private sealed class TextObserver(List<string> texts) : IAgentObserver
+    {
+        public void OnAssistantText(string text) => texts.Add(text);
+        public void OnProgressNote(string text) { }
+        public void OnToolStarted(string toolUseId, string toolName, string inputJson) { }
+        public void OnToolFinished(string toolUseId, string toolName, ToolOutcome outcome, double seconds) { }
+        public void OnUsage(TurnUsage usage) { }
+        public void OnNotice(string text, bool isError) { }
+        public Task<bool> RequestApprovalAsync(ApprovalRequest request, CancellationToken ct) => Task.FromResult(true);
     }
 }
