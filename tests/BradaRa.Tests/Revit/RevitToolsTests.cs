@@ -7,6 +7,10 @@ using Autodesk.Revit.DB.Architecture;
 using Autodesk.Revit.UI;
 using BradaRa.Agent;
 using BradaRa.Agent.FreeTools;
+using BradaRa.Agent.Normativo;
+using BradaRa.Normativo;
+using BradaRa.Tests.Normativo;
+using revit::BradaRa.Normativo.Revit;
 using BradaRa.StubServer;
 using revit::BradaRa.Infrastructure;
 using revit::BradaRa.Tools;
@@ -131,5 +135,40 @@ public sealed class RevitToolsTests
         public void OnUsage(TurnUsage usage) { }
         public void OnNotice(string text, bool isError) { }
         public Task<bool> RequestApprovalAsync(ApprovalRequest request, CancellationToken ct) => Task.FromResult(true);
+    }
+
+    [Fact]
+    public async Task The_normative_host_reads_the_mapped_regions_and_the_engine_checks_them()
+    {
+        await Ok("create_levels", """{"levels":[{"name":"Térreo","elevation_m":0}]}""");
+        var view = new FilteredElementCollector(_doc).OfClass(typeof(ViewPlan)).Cast<View>().First();
+        new FilledRegion(_doc, new FilledRegionType(_doc, "Lote"), view, [Rect(20, 30)]);
+        new FilledRegion(_doc, new FilledRegionType(_doc, "Projeção"), view, [Rect(10, 12)]);
+        var mapping = new ExtractionMapping
+        {
+            Rules =
+            [
+                new MappingRule { Kind = "tipo-de-regiao", Match = "Lote", Role = ElementRole.Terreno },
+                new MappingRule { Kind = "tipo-de-regiao", Match = "Projeção", Role = ElementRole.Projecao },
+            ],
+        };
+
+        var host = new RevitNormativeHost(_dispatcher, new RevitChangeHub(), "2026");
+        var snapshot = await host.ExtractAsync(_project.Key, "p1", mapping, CancellationToken.None);
+        var pack = NormativeEngineTests.Pack(NormativeEngineTests.Rule(RuleFamilies.TaxaOcupacao, NormativeEngineTests.Row("to-zm", max: 0.5)));
+        var result = NormativeEngine.Run(pack, snapshot, NormativeEngineTests.Context(), NormativeEngineTests.Env, null, DateTimeOffset.UnixEpoch);
+
+        var occupation = Assert.Single(result.Findings);
+        Assert.Equal(Outcome.Conforme, occupation.Outcome);
+        Assert.Equal(120.0 / 600.0, occupation.ObservedValue!.Value, 3);
+    }
+
+    private static CurveLoop Rect(double widthM, double depthM)
+    {
+        XYZ P(double x, double y) => new(Ft(x), Ft(y), 0);
+        var corners = new[] { P(0, 0), P(widthM, 0), P(widthM, depthM), P(0, depthM) };
+        var loop = new CurveLoop();
+        for (int i = 0; i < 4; i++) loop.Append(Line.CreateBound(corners[i], corners[(i + 1) % 4]));
+        return loop;
     }
 }
