@@ -174,15 +174,15 @@ public sealed class CleanupPlan
         // Count sums each kind's count, and Examples keeps the kinds with a positive count,
         // joining their names read with a limit of 5; e.g. blocks count 2 and layers count 1 give
         // Count 3 and a line like "blocks: A, B".
-        var unused = Json.Props(r, "unused_items");
+        var unused = Json.Props(r, "itens_inutilizados");
         yield return new CleanupCandidate
         {
             Action = "purge_unused",
             Title = "Itens sem uso (blocos, camadas, tipos de linha e estilos)",
-            Count = (long)unused.Sum(k => Json.Num0(k.Value, "count")),
+            Count = (long)unused.Sum(k => Json.Num0(k.Value, "total")),
             Examples = unused
-                .Where(k => Json.Num0(k.Value, "count") > 0)
-                .Select(k => k.Name + ": " + string.Join(", ", Json.Strings(k.Value, "examples", 5)))
+                .Where(k => Json.Num0(k.Value, "total") > 0)
+                .Select(k => k.Name + ": " + string.Join(", ", Json.Strings(k.Value, "exemplos", 5)))
                 .ToList(),
             Note = "Como o PURGE, repetindo até não sobrar nada.",
         };
@@ -191,14 +191,14 @@ public sealed class CleanupPlan
         {
             Action = "purge_regapps",
             Title = "Aplicativos registrados sem uso",
-            Count = Count(r, "regapps.unused"),
+            Count = Count(r, "aplicativos_registrados_inutilizados.total"),
         };
 
         yield return new CleanupCandidate
         {
             Action = "delete_zero_length",
             Title = "Linhas, arcos e polilinhas de comprimento zero",
-            Count = Count(r, "zero_length_geometry"),
+            Count = Count(r, "geometria_comprimento_zero"),
             Note = "Os que estão em camadas travadas ficam.",
         };
 
@@ -206,7 +206,7 @@ public sealed class CleanupPlan
         {
             Action = "delete_empty_texts",
             Title = "Textos vazios",
-            Count = Count(r, "empty_texts"),
+            Count = Count(r, "textos_vazios"),
             Note = "Os que estão em camadas travadas ficam.",
         };
     }

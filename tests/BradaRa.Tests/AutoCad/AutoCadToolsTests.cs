@@ -3,6 +3,7 @@ extern alias acad;
 using System.Text.Json;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
+using BradaRa.Agent.FreeTools;
 using acad::BradaRa.Tools;
 using Xunit;
 using CadApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
@@ -52,5 +53,21 @@ public sealed class AutoCadToolsTests : IDisposable
         var layers = (LayerTable)tr.GetObject(_doc.Database.LayerTableId, OpenMode.ForRead);
         Assert.True(layers["SOBRA"].IsErased);
         Assert.False(layers["USADA"].IsErased);
+    }
+
+    [Fact]
+    public void Texts_are_written_then_moved_to_another_layer_and_the_diagnosis_feeds_the_cleanup_plan()
+    {
+        Run(new CreateLayersTool(), """{"layers":[{"name":"TEXTOS"},{"name":"SOBRA"}]}""");
+        Run(new AddTextsTool(), """{"texts":[{"text":"Sala","position":[1,1],"height":0.2}]}""");
+        var handles = ModelEntities().OfType<DBText>().Select(t => t.Handle.ToString()).ToList();
+        Assert.Single(handles);
+
+        Run(new SetPropertiesTool(), $$"""{"handles":["{{handles[0]}}"],"layer":"TEXTOS"}""");
+        Assert.Equal("TEXTOS", ModelEntities().OfType<DBText>().Single(t => t.TextString == "Sala").Layer);
+
+        string health = JsonSerializer.Serialize(Run(new AnalyzeDrawingHealthTool(), "{}"));
+        var plan = CleanupPlan.FromHealth(FreeHostKind.AutoCad, new FreeProject("k", "Desenho"), 0, health, DateTimeOffset.Now);
+        Assert.Contains("SOBRA", Assert.Single(plan.Candidates, c => c.Action == "purge_unused").Examples.Single());
     }
 }
