@@ -70,4 +70,28 @@ public sealed class AutoCadToolsTests : IDisposable
         var plan = CleanupPlan.FromHealth(FreeHostKind.AutoCad, new FreeProject("k", "Desenho"), 0, health, DateTimeOffset.Now);
         Assert.Contains("SOBRA", Assert.Single(plan.Candidates, c => c.Action == "purge_unused").Examples.Single());
     }
+
+    [Fact]
+    public void Blocks_are_inserted_with_attributes_found_by_query_and_dimensioned()
+    {
+        using (var tr = _doc.Database.TransactionManager.StartTransaction())
+        {
+            var table = (BlockTable)tr.GetObject(_doc.Database.BlockTableId, OpenMode.ForWrite);
+            var block = new BlockTableRecord { Name = "PORTA" };
+            table.Add(block);
+            tr.AddNewlyCreatedDBObject(block, true);
+            var tag = new AttributeDefinition { Tag = "NOME", TextString = "?", Height = 0.1 };
+            block.AppendEntity(tag);
+            tr.AddNewlyCreatedDBObject(tag, true);
+            tr.Commit();
+        }
+
+        Run(new InsertBlocksTool(), """{"inserts":[{"block":"PORTA","position":[0,0],"attributes":{"NOME":"Sala"}},{"block":"PORTA","position":[5,0],"attributes":{"NOME":"Quarto"}}]}""");
+        Run(new AddDimensionsTool(), """{"dimensions":[{"kind":"aligned","p1":[0,0],"p2":[5,0],"dim_line":[0,1]}]}""");
+
+        var found = JsonDocument.Parse(JsonSerializer.Serialize(Run(new QueryEntitiesTool(), """{"block_name":"PORT*","text_contains":"sala"}"""))).RootElement;
+        Assert.Equal(1, found.GetProperty("matched").GetInt32());
+        Assert.Equal("Sala", found.GetProperty("entities")[0].GetProperty("attributes").GetProperty("NOME").GetString());
+        Assert.Equal(5, Assert.Single(ModelEntities().OfType<AlignedDimension>()).Measurement, 6);
+    }
 }
