@@ -99,8 +99,7 @@ public sealed class CoreApplication : IExternalApplication, ICoreBridge, IChatHo
                     ShowPane(commandData.Application, PaneTab.Assistant);
                     return Result.Succeeded;
                 case "diagnose":
-                    ShowPane(commandData.Application, PaneTab.Assistant);
-                    _pane?.RunQuickAction(QuickActions.Diagnose);
+                    ShowPane(commandData.Application, PaneTab.Assistant, QuickActions.Diagnose);
                     return Result.Succeeded;
                 case "render":
                     ShowPane(commandData.Application, PaneTab.Render);
@@ -124,11 +123,12 @@ public sealed class CoreApplication : IExternalApplication, ICoreBridge, IChatHo
         }
     }
 
-    private void ShowPane(UIApplication app, PaneTab tab)
+    private void ShowPane(UIApplication app, PaneTab tab, QuickAction action = null)
     {
         Activate(app.ActiveUIDocument?.Document, app.ActiveUIDocument?.ActiveView);
         app.GetDockablePane(PaneId).Show();
         _pane?.ShowTab(tab);
+        if (action != null) _pane?.RunQuickAction(action);
     }
 
     /// <summary>Alterna o painel para o projeto e a vista ativos.</summary>

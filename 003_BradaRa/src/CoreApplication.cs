@@ -70,8 +70,7 @@ public sealed class CoreApplication : ICadCoreBridge, IChatHost
                     ShowPalette(PaneTab.Assistant);
                     break;
                 case "diagnose":
-                    ShowPalette(PaneTab.Assistant);
-                    _pane?.RunQuickAction(QuickActions.Diagnose);
+                    ShowPalette(PaneTab.Assistant, QuickActions.Diagnose);
                     break;
                 case "render":
                     ShowPalette(PaneTab.Render);
@@ -93,7 +92,7 @@ public sealed class CoreApplication : ICadCoreBridge, IChatHost
         }
     }
 
-    private void ShowPalette(PaneTab tab)
+    private void ShowPalette(PaneTab tab, QuickAction? action = null)
     {
         var firstCreation = _palette is null;
         if (firstCreation)
@@ -120,6 +119,7 @@ public sealed class CoreApplication : ICadCoreBridge, IChatHost
         // A janela recém-criada ainda não abriu o desenho ativo: confere de novo.
         Activate(Cad.DocumentManager.MdiActiveDocument);
         _pane!.ShowTab(tab);
+        if (action != null) _pane.RunQuickAction(action);
     }
 
     private void Activate(Autodesk.AutoCAD.ApplicationServices.Document? doc)

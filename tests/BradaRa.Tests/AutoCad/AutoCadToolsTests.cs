@@ -94,4 +94,11 @@ public sealed class AutoCadToolsTests : IDisposable
         Assert.Equal("Sala", found.GetProperty("entities")[0].GetProperty("attributes").GetProperty("NOME").GetString());
         Assert.Equal(5, Assert.Single(ModelEntities().OfType<AlignedDimension>()).Measurement, 6);
     }
+
+    [Fact]
+    public void ExecuteCommand_with_an_unknown_id_fails_with_its_message()
+    {
+        var error = Assert.Throws<ArgumentException>(() => new acad::BradaRa.CoreApplication().ExecuteCommand("inexistente"));
+        Assert.Equal("Comando desconhecido: inexistente", error.Message);
+    }
 }

@@ -163,6 +163,16 @@ public sealed class RevitToolsTests
         Assert.Equal(120.0 / 600.0, occupation.ObservedValue!.Value, 3);
     }
 
+    [Fact]
+    public void ExecuteCommand_with_an_unknown_id_fails_with_its_message()
+    {
+        string message = "";
+        var result = new revit::BradaRa.CoreApplication().ExecuteCommand("inexistente", new ExternalCommandData(new UIApplication(new Application())), ref message);
+
+        Assert.Equal(Result.Failed, result);
+        Assert.Equal("Comando desconhecido: inexistente", message);
+    }
+
     private static CurveLoop Rect(double widthM, double depthM)
     {
         XYZ P(double x, double y) => new(Ft(x), Ft(y), 0);
