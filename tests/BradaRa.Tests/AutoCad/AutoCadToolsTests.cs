@@ -1,10 +1,12 @@
 extern alias acad;
 
+using System.Reflection;
 using System.Text.Json;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using BradaRa.Agent.FreeTools;
 using acad::BradaRa.Tools;
+using Microsoft.CodeAnalysis;
 using Xunit;
 using CadApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
@@ -100,5 +102,36 @@ public sealed class AutoCadToolsTests : IDisposable
     {
         var error = Assert.Throws<ArgumentException>(() => new acad::BradaRa.CoreApplication().ExecuteCommand("inexistente"));
         Assert.Equal("Comando desconhecido: inexistente", error.Message);
+    }
+
+    /// <summary>
+    /// The script compiler's reference set as it builds it, less the WPF directory that its
+    /// typeof(Window) finds only where WPF runs: the runtime's assemblies and the host's.
+    /// </summary>
+    private static void ScriptReferencesWithoutWpf()
+    {
+        var compiler = typeof(ExecuteAutoCadCodeTool).Assembly.GetType("BradaRa.Tools.ScriptCompiler")!;
+        const BindingFlags Hidden = BindingFlags.NonPublic | BindingFlags.Static;
+        var host = (IEnumerable<string>)compiler.GetMethod("HostAssemblies", Hidden)!.Invoke(null, null)!;
+        var runtime = Path.GetDirectoryName(typeof(object).Assembly.Location);
+        var files = ((string)AppContext.GetData("TRUSTED_PLATFORM_ASSEMBLIES")!).Split(Path.PathSeparator)
+            .Where(f => Path.GetDirectoryName(f) == runtime).Concat(host).Distinct();
+        compiler.GetField("_references", Hidden)!.SetValue(null, files.Select(f => (MetadataReference)MetadataReference.CreateFromFile(f)).ToList());
+    }
+
+    [Fact]
+    public void The_code_tool_runs_a_script_on_the_drawing_and_returns_compile_errors_with_their_line()
+    {
+        ScriptReferencesWithoutWpf();
+        string result = JsonSerializer.Serialize(Run(new ExecuteAutoCadCodeTool(), """
+            {"description":"linha","code":"var line = new Line(new Point3d(0, 0, 0), new Point3d(3, 4, 0));\nMs(tr).AppendEntity(line);\ntr.AddNewlyCreatedDBObject(line, true);\noutput.AppendLine(\"comprimento \" + line.Length);\nreturn line.ObjectId;"}
+            """));
+        var line = Assert.Single(ModelEntities().OfType<Line>());
+        Assert.Contains("comprimento 5", result);
+        Assert.Contains(line.Handle.ToString(), result);
+
+        var error = Assert.Throws<ToolException>(() => Run(new ExecuteAutoCadCodeTool(), """{"description":"erro","code":"int x = 1;\nx.Desenhar();"}"""));
+        Assert.Contains("linha 2: CS1061", error.Message);
+        Assert.Single(ModelEntities());
     }
 }
