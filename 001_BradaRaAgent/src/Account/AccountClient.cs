@@ -133,52 +133,12 @@ public sealed class AccountClient : IDisposable
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
         if (body is not null) request.Content = JsonContent.Create(body, body.GetType());
 
-        HttpResponseMessage response;
-        try
-        {
-            response = await _http.SendAsync(request, ct).ConfigureAwait(false);
-        }
-        catch (HttpRequestException ex)
-        {
-            throw new AccountException("Não foi possível falar com o servidor da conta: " + ex.Message, inner: ex);
-        }
-        catch (TaskCanceledException ex) when (!ct.IsCancellationRequested)
-        {
-            throw new AccountException("O servidor da conta demorou demais para responder. Tente de novo.", inner: ex);
-        }
-
-        using (response)
-        {
-            var data = await response.Content.ReadAsByteArrayAsync(ct).ConfigureAwait(false);
-            if (!response.IsSuccessStatusCode) throw Failure((int)response.StatusCode, data);
-            return data;
-        }
-    }
-
-    /// <summary>A negativa do servidor como AccountException, com código, saldo e link quando vieram.</summary>
-    private static AccountException Failure(int status, byte[] data)
-    {
-        JsonElement e = default;
-        try
-        {
-            if (data.Length > 0)
-            {
-                using var doc = JsonDocument.Parse(data);
-                e = doc.RootElement.Clone();
-            }
-        }
-        catch (JsonException)
-        {
-            // Corpo que não é JSON: fica só o status.
-        }
-        var message = CreditsReader.Str(e, "mensagem");
-        if (string.IsNullOrWhiteSpace(message))
-            message = status == 401
-                ? "Sua sessão expirou. Entre de novo na sua conta em Configurações > Conta."
-                : $"O servidor da conta recusou o pedido (HTTP {status}).";
-        return new AccountException(message!, needsLogin: status == 401, errorType: CreditsReader.Str(e, "erro"),
-            httpStatus: status, balanceCents: CreditsReader.NullableLong(e, "saldoCentavos"),
-            url: CreditsReader.Str(e, "url"));
+        return await ServerHttp.SendAsync(_http, request, "da conta",
+            (message, ex) => new AccountException(message, inner: ex),
+            (status, e, message) => new AccountException(message, needsLogin: status == 401,
+                errorType: CreditsReader.Str(e, "erro"), httpStatus: status,
+                balanceCents: CreditsReader.NullableLong(e, "saldoCentavos"), url: CreditsReader.Str(e, "url")),
+            ct).ConfigureAwait(false);
     }
 
     public void Dispose() => _http.Dispose();

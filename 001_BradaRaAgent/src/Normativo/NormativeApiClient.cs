@@ -25,6 +25,7 @@ using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using BradaRa.Agent.Account;
 using BradaRa.Normativo;
 
 namespace BradaRa.Agent.Normativo;
@@ -190,50 +191,10 @@ public sealed class NormativeApiClient : INormativeApi, IDisposable
         if (!string.IsNullOrEmpty(idempotencyKey)) request.Headers.TryAddWithoutValidation(IdempotencyHeader, idempotencyKey);
         if (body is not null) request.Content = JsonContent.Create(body, body.GetType(), options: Json);
 
-        HttpResponseMessage response;
-        try
-        {
-            response = await _http.SendAsync(request, ct).ConfigureAwait(false);
-        }
-        catch (HttpRequestException ex)
-        {
-            throw new NormativeApiException("Não foi possível falar com o servidor da Análise normativa: " + ex.Message, inner: ex);
-        }
-        catch (TaskCanceledException ex) when (!ct.IsCancellationRequested)
-        {
-            throw new NormativeApiException("O servidor da Análise normativa demorou demais para responder. Tente de novo.", inner: ex);
-        }
-
-        using (response)
-        {
-            var data = await response.Content.ReadAsByteArrayAsync(ct).ConfigureAwait(false);
-            if (!response.IsSuccessStatusCode) throw Failure((int)response.StatusCode, data);
-            return data;
-        }
-    }
-
-    /// <summary>A negativa do servidor, com a mensagem e o código quando vieram.</summary>
-    private static NormativeApiException Failure(int status, byte[] data)
-    {
-        JsonElement e = default;
-        try
-        {
-            if (data.Length > 0)
-            {
-                using var doc = JsonDocument.Parse(data);
-                e = doc.RootElement.Clone();
-            }
-        }
-        catch (JsonException)
-        {
-            // Corpo que não é JSON: fica só o status.
-        }
-        var message = Str(e, "mensagem");
-        if (string.IsNullOrWhiteSpace(message))
-            message = status == 401
-                ? "Sua sessão expirou. Entre de novo na sua conta em Configurações > Conta."
-                : $"O servidor da Análise normativa recusou o pedido (HTTP {status}).";
-        return new NormativeApiException(message!, status, Str(e, "erro"));
+        return await ServerHttp.SendAsync(_http, request, "da Análise normativa",
+            (message, ex) => new NormativeApiException(message, inner: ex),
+            (status, e, message) => new NormativeApiException(message, status, Str(e, "erro")),
+            ct).ConfigureAwait(false);
     }
 
     private static string? Str(JsonElement e, string name)
