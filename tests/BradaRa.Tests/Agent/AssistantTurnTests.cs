@@ -50,6 +50,23 @@ public sealed class AssistantTurnTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task The_cost_preview_is_estimated_without_a_task_and_a_newer_paste_supersedes_the_older()
+    {
+        var preview = new PlanPreview(new CreditsApi(new AccountClient(_server.BaseUrl()), () => Token), () => DateTimeOffset.Now)
+            { Debounce = TimeSpan.FromMilliseconds(50), MinInterval = TimeSpan.Zero };
+        var body = NewAgent(new WallTools()).BuildNextRequestJson();
+        PlanRequest Paste(int chars) => new() { Level = "leve", Request = PlanPreviewBody.With(body, new string('x', chars), "quanto custa?") };
+
+        var superseded = preview.RequestAsync(() => Paste(10), default);
+        var latest = await preview.RequestAsync(() => Paste(40_000), default);
+
+        Assert.Null(await superseded);
+        Assert.NotNull(latest);
+        Assert.Null(latest.TaskId);
+        Assert.True(latest.FirstStepCents > 1);
+    }
+
+    [Fact]
     public async Task The_purchase_page_lists_the_server_catalog()
     {
         var api = new PurchaseApi(new AccountClient(_server.BaseUrl()), () => Token);
