@@ -145,7 +145,7 @@ public sealed class CleanModelTool : RevitTool
                     return pass;
                 });
 
-                results[Purge] = new { purged.Deleted, purged.Passes, purged.Failed };
+                results[Purge] = new { deleted = purged.Deleted, passes = purged.Passes, failed = purged.Failed };
             }
 
             return results;

@@ -49,8 +49,7 @@ public sealed class RevitFreeToolsHost : IFreeToolsHost
         {
             // Sem dry-run: confere a revisão antes de mexer no modelo.
             CleanupPlan.EnsureUnchanged(FreeHostKind.Revit, _tracker.Revision(projectKey), expectedRevision);
-            var args = JsonSerializer.SerializeToElement(new { actions });
-            return RevitToolHost.Serialize(new CleanModelTool().Execute(ctx, new ToolArgs(args)), ctx.Warnings);
+            return RevitToolHost.Serialize(CleanModelTool.ExecuteAsOneStep(ctx, actions), ctx.Warnings);
         }, cancellationToken);
 
     public Task<long> RevisionAsync(string projectKey, CancellationToken cancellationToken)

@@ -102,8 +102,12 @@ public sealed class RevitToolsTests
             await free.RevisionAsync(_project.Key, CancellationToken.None),
             await free.DiagnoseAsync(_project.Key, CancellationToken.None), DateTimeOffset.Now);
         int types = new FilteredElementCollector(_doc).WhereElementIsElementType().GetElementCount();
-        await free.CleanAsync(_project.Key, plan.Approve(["purge_unused"]), plan.Revision, CancellationToken.None);
+        var report = CleanupReport.Build(plan, ["purge_unused"],
+            await free.CleanAsync(_project.Key, plan.Approve(["purge_unused"]), plan.Revision, CancellationToken.None), DateTimeOffset.Now);
         Assert.True(new FilteredElementCollector(_doc).WhereElementIsElementType().GetElementCount() < types);
+        var purged = Assert.Single(report.Items);
+        Assert.Equal(ItemLevel.Ok, purged.Level);
+        Assert.EndsWith(" removido(s).", purged.Detail);
         await Assert.ThrowsAsync<FreeToolsException>(() =>
             free.CleanAsync(_project.Key, ["purge_unused"], plan.Revision - 1, CancellationToken.None));
 
