@@ -38,9 +38,8 @@ public sealed class RevitFreeToolsHost : IFreeToolsHost
     public Task<IReadOnlyList<RoomFact>> RoomsAsync(string projectKey, CancellationToken cancellationToken)
         => Run<IReadOnlyList<RoomFact>>(projectKey, ctx => new FilteredElementCollector(ctx.Doc)
             .OfCategory(BuiltInCategory.OST_Rooms).WhereElementIsNotElementType().OfType<Room>()
-            .Select(r => new RoomFact(r.Id.Value.ToString(), r.Name, r.Number, r.Level?.Name ?? string.Empty,
-                Units.ToMeters(r.Level?.Elevation ?? 0), Units.SquareFeetToSquareMeters(r.Area),
-                r.Location != null, r.Area > 0))
+            .Select(r => RoomCheck.Fact(r.Id.Value.ToString(), r.Name, r.Number, r.Level?.Name,
+                Units.ToMeters(r.Level?.Elevation ?? 0), Units.SquareFeetToSquareMeters(r.Area), r.Location != null))
             .ToList(), cancellationToken);
 
     public Task<string> CleanAsync(string projectKey, IReadOnlyList<string> actions, long expectedRevision,
