@@ -25,7 +25,7 @@ public sealed class CreateRoomsTool : RevitTool
         var level = Lookup.Level(doc, args.OptString("level"), doc.ActiveView);
         var items = new List<string>();
         if (args.Bool("all_enclosed")) items.Add($"Um ambiente em cada espaço fechado do nível \"{level.Name}\" que ainda não tenha ambiente");
-        foreach (var r in args.Objects("rooms"))
+        foreach (var r in args.Objects("rooms", false))
         {
             var desc = string.Join(" ", new[] { r.OptString("number"), r.OptString("name") is { } n ? $"\"{n}\"" : null }.Where(x => x != null));
             items.Add((desc.Length > 0 ? desc : "Ambiente sem nome") + $" em {Approval.P(r.Point("point"))}");
@@ -47,7 +47,7 @@ public sealed class CreateRoomsTool : RevitTool
                 foreach (var id in ids)
                     if (doc.GetElement(id) is Room r) created.Add(r);
             }
-            foreach (var ra in args.Objects("rooms"))
+            foreach (var ra in args.Objects("rooms", false))
             {
                 var p = ra.Point("point");
                 var room = doc.Create.NewRoom(level, new UV(p.X, p.Y));

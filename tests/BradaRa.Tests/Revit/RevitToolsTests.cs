@@ -68,7 +68,7 @@ public sealed class RevitToolsTests
         await Ok("create_levels", """{"levels":[{"name":"Térreo","elevation_m":0},{"name":"Cobertura","elevation_m":3}]}""");
         await Ok("create_walls", """{"polyline":[[0,0],[5,0],[5,4],[0,4]],"closed":true,"level":"Térreo","height_m":3}""");
         await Ok("create_floor", """{"boundary":[[0,0],[5,0],[5,4],[0,4]],"level":"Térreo"}""");
-        await Ok("create_rooms", """{"level":"Térreo","all_enclosed":true,"rooms":[]}""");
+        await Ok("create_rooms", """{"level":"Térreo","all_enclosed":true}""");
         await Ok("create_beams", """{"beam_type":"20x40","level":"Cobertura","beams":[{"start":[0,0],"end":[5,0]}]}""");
         Assert.Equal(4, Count<Wall>());
         Assert.Equal(1, Count<Floor>());
