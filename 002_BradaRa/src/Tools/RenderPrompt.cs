@@ -9,7 +9,7 @@ namespace BradaRa.Tools
         public static string ForView(string scene, string fidelity, string viewKind, bool isPlan, bool hasReference)
         {
             var sb = new StringBuilder();
-            sb.AppendLine($"Image 1 is a {viewKind} exported from an Autodesk Revit BIM model. " +
+            sb.AppendLine($"Image 1 is a {viewKind} exported from {HostInfo.RenderSource}. " +
                           $"Turn it into {(isPlan ? "a realistic rendered floor plan seen from directly above." : "a photorealistic architectural visualization.")}");
             sb.AppendLine();
             switch (fidelity)

@@ -173,7 +173,7 @@ namespace BradaRa.UI
             AddField(options, 1, "Variações", _variations,
                 "Quantas versões gerar de uma vez. Cada uma é cobrada.");
             AddField(options, 2, "Proporção", _aspect,
-                "Formato da imagem. \"Igual à vista\" segue o enquadramento do Revit.");
+                HostInfo.RenderAspectHint);
             config.Children.Add(options);
 
             _realistic.Foreground = _p.Text;
@@ -321,14 +321,12 @@ namespace BradaRa.UI
             _viewLine.Inlines.Clear();
             if (viewName == null)
             {
-                _viewLine.Text = "Renderiza a vista ativa do Revit: abra antes a vista 3D ou câmera que voc"
-                    + "ê quer.";
+                _viewLine.Text = HostInfo.RenderNoView;
                 _viewLine.Foreground = _p.Muted;
             }
             else if (problem != null)
             {
-                _viewLine.Text = problem + " Abra uma vista 3D (de preferência uma câmera), elevação, corte"
-                    + " ou planta.";
+                _viewLine.Text = problem + HostInfo.RenderBadView;
                 _viewLine.Foreground = _p.Error;
             }
             else
@@ -472,7 +470,7 @@ namespace BradaRa.UI
                 prompt.AppendLine($"- Pedidos do usuário para a cena: {notes}");
             prompt.AppendLine();
             prompt.Append("Antes, use capture_view para conferir a vista e ver os materiais. Se a vista ativa nã")
-                .Append("o servir para render (prancha, tabela, vista vazia), diga qual vista usar em vez de rende")
+                .Append("o servir para render " + HostInfo.RenderUnsuitable + ", diga qual vista usar em vez de rende")
                 .Append("rizar. Escreva a descrição da cena em inglês, com os materiais reais do modelo e o estilo ")
                 .Append("escolhido. No fim, comente o resultado em poucas linhas (se manteve a arquitetura) e sugir")
                 .Append("a dois ou três ajustes que posso pedir.");
@@ -497,7 +495,7 @@ namespace BradaRa.UI
             var problem = RenderProblem();
             bool ready = _project != null && !_busy && problem == null;
             _renderButton.IsEnabled = ready && _viewOk;
-            _renderButton.ToolTip = _project == null ? "Abra um projeto no Revit."
+            _renderButton.ToolTip = _project == null ? "Abra um " + HostInfo.Doc + " no " + HostInfo.App + "."
                 : _busy ? "Aguarde o assistente terminar o pedido atual."
                 : problem ?? (!_viewOk ? "A vista ativa não serve para render."
                     : "O Arqevik captura a vista ativa e gera a imagem.");
@@ -518,7 +516,7 @@ namespace BradaRa.UI
             var folder = Folder;
             if (folder == null)
             {
-                _galleryEmpty.Text = "Abra um projeto no Revit para ver os renders dele.";
+                _galleryEmpty.Text = "Abra um " + HostInfo.Doc + " no " + HostInfo.App + " para ver os renders dele.";
                 _galleryEmpty.Visibility = Visibility.Visible;
                 return;
             }
@@ -644,9 +642,7 @@ namespace BradaRa.UI
             {
                 _comment.Children.Clear();
                 _commentCard.Visibility = Visibility.Collapsed;
-                _send("Coloque a imagem \"" + path + "\" numa prancha de apresentação com a ferramenta "
-                        + "place_image. Se o projeto não tiver uma prancha adequada, crie uma chamada "
-                        + "\"Apresentação\" com create_sheet. Diga em qual prancha ficou.",
+                _send("Coloque a imagem \"" + path + "\" " + HostInfo.PlaceOnSheetRequest,
                     "Colocar " + file.Name + " numa prancha");
             });
             sheet.ToolTip = "Insere esta imagem numa prancha do projeto (com a sua aprovação).";

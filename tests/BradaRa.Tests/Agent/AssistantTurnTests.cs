@@ -77,6 +77,24 @@ public sealed class AssistantTurnTests : IAsyncLifetime
         Assert.NotEmpty(page.Packs);
     }
 
+    [Fact]
+    public async Task A_dropped_conversation_deletes_the_files_it_uploaded()
+    {
+        var client = AiConnection.ForAccount(_server.BaseUrl(), Token).CreateAnthropicClient();
+        var uploader = new AnthropicFileUploader(client);
+        var agent = new ClaudeAgent(new AgentOptions { SystemPrompt = "Assistente de teste." }, new WallTools(),
+            ClaudeAgent.CreateSender(client), uploader);
+        await agent.RunAsync("o que há na imagem?", null, [Attachment.Image("planta.png", "image/png", [137, 80, 78, 71])], new Recorder(), default);
+        var fileId = System.Text.RegularExpressions.Regex.Match(agent.BuildNextRequestJson().ToJsonString(), "file_stub_\\w+").Value;
+        Assert.NotEmpty(fileId);
+
+        await uploader.DeleteAllAsync();
+        agent.Reset();
+
+        await Assert.ThrowsAnyAsync<Exception>(() => client.Files.Delete(fileId));
+        Assert.Equal(0, agent.MessageCount);
+    }
+
     private sealed class WallTools : IToolHost
     {
         public List<string> Created { get; } = new();

@@ -1,4 +1,5 @@
 extern alias acad;
+extern alias revit;
 
 using System.Reflection;
 using System.Text.Json;
@@ -102,6 +103,18 @@ public sealed class AutoCadToolsTests : IDisposable
     {
         var error = Assert.Throws<ArgumentException>(() => new acad::BradaRa.CoreApplication().ExecuteCommand("inexistente"));
         Assert.Equal("Comando desconhecido: inexistente", error.Message);
+    }
+
+    [Fact]
+    public void The_render_prompt_names_the_drawing_in_the_AutoCAD_core_and_the_model_in_the_Revit_core()
+    {
+        static string Prompt(Assembly core) => (string)core.GetType("BradaRa.Tools.RenderPrompt")!.GetMethod("ForView")!
+            .Invoke(null, ["casa", "strict", "3D view", false, false])!;
+
+        var cad = Prompt(typeof(ExecuteAutoCadCodeTool).Assembly);
+        Assert.Contains("exported from an AutoCAD drawing.", cad);
+        Assert.DoesNotContain("Revit", cad);
+        Assert.Contains("exported from an Autodesk Revit BIM model.", Prompt(typeof(revit::BradaRa.Tools.RevitToolHost).Assembly));
     }
 
     /// <summary>
