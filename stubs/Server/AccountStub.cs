@@ -2,9 +2,11 @@
  * Local stand-in for the Anthropic Messages API and the account/credits/purchase server, for
  * development and tests. This file is the account half: account summary, credits statement, caps,
  * Ultra switch, team, consumption (JSON/CSV), top-up requests, task planning and the purchase
- * catalog/checkout/subscription calls. State is kept in AccountState, in memory. The account is
- * unpaid: the balance is 0, planning is refused with saldo_insuficiente, checkout orders stay
- * pending, and no entitlement (licence) is ever issued.
+ * catalog/checkout/subscription calls, and the image generator's proxy (a plain stand-in: it gives
+ * back the request's first image, or a blank PNG, and charges it). State is kept in AccountState, in
+ * memory. The account is unpaid: the balance is 0 (only test code sets one), so planning and images
+ * are refused with saldo_insuficiente, checkout orders stay pending, and no entitlement (licence) is
+ * ever issued.
  */
 using System.Globalization;
 using System.Text;
@@ -205,12 +207,45 @@ internal static class AccountStub
             lock (s) s.Tasks.Remove(Guid.TryParse(id, out var g) ? g : default);
             return Results.Json(new JsonObject { ["tarefa"] = id, ["devolvidoCentavos"] = 0 });
         });
-        // Image proxy: always paid, so always refused.
-        api.MapPost("/ia/imagem/{model}", (HttpContext ctx) =>
+        // Image proxy: a plain stand-in of the generator (it renders nothing), paid from the balance like planning:
+        // refused while the balance can't pay the image, else the request's first image given back (or a blank PNG
+        // of the asked aspect ratio) and charged, to the task when the call names a known one.
+        api.MapPost("/ia/imagem/{model}", async (HttpContext ctx) =>
         {
-            ctx.Response.Headers["x-meldatra-erro"] = "saldo_insuficiente";
-            ctx.Response.Headers["x-meldatra-saldo"] = "0";
-            return StubServer.Error(402, "saldo_insuficiente", "Sem saldo para gerar a imagem.", 0);
+            var body = await Body(ctx.Request);
+            var config = body?["generationConfig"]?["imageConfig"] as JsonObject;
+            var width = Str(config, "imageSize") switch { "4K" => 4096, "2K" => 2048, _ => 1024 };
+            long price = width / 256, charged, spent, balance;   // 4, 8 or 16 cents an image
+            lock (s)
+            {
+                if (s.BalanceCents < price)
+                {
+                    ctx.Response.Headers["x-meldatra-erro"] = "saldo_insuficiente";
+                    ctx.Response.Headers["x-meldatra-saldo"] = s.BalanceCents.ToString(CultureInfo.InvariantCulture);
+                    return StubServer.Error(402, "saldo_insuficiente", "Sem saldo para gerar a imagem.", s.BalanceCents);
+                }
+                if (Guid.TryParse(ctx.Request.Headers[MessagesStub.TaskHeader].ToString(), out var task) && s.Tasks.ContainsKey(task))
+                    (charged, spent, balance) = s.Charge(task, price);
+                else (charged, spent, balance) = (price, price, s.BalanceCents -= price);
+            }
+            foreach (var (name, cents) in new[] { ("cobrado", charged), ("gasto", spent), ("saldo", balance) })
+                ctx.Response.Headers["x-meldatra-" + name] = cents.ToString(CultureInfo.InvariantCulture);
+
+            var image = body?["contents"]?[0]?["parts"]?.AsArray().Select(p => p?["inlineData"]).FirstOrDefault(d => d is JsonObject)?.DeepClone();
+            if (image is null)
+            {
+                var ratio = (Str(config, "aspectRatio") ?? "1:1").Split(':').Select(n => int.TryParse(n, out var v) && v > 0 ? v : 1).ToArray();
+                var height = ratio.Length == 2 ? Math.Max(1, width * ratio[1] / ratio[0]) : width;
+                image = new JsonObject { ["mimeType"] = "image/png", ["data"] = Convert.ToBase64String(StandIns.BlankPng.Of(width, height)) };
+            }
+            return Results.Json(new JsonObject
+            {
+                ["candidates"] = new JsonArray(new JsonObject
+                {
+                    ["content"] = new JsonObject { ["role"] = "model", ["parts"] = new JsonArray(new JsonObject { ["inlineData"] = image }) },
+                    ["finishReason"] = "STOP",
+                }),
+            });
         });
 
         // Licences / activation: this server issues none.

@@ -1,8 +1,9 @@
 /*
  * Local stand-in for the Anthropic Messages API and the account/credits/purchase server, for
  * development and tests. StubServer.Start builds and starts the web app on the given URL (port 0
- * picks a free one; read it back from app.Urls or BaseUrl) and maps both halves: the Messages API
- * proxy under api/ia/anthropic (MessagesStub) and the account endpoints under api/ (AccountStub).
+ * picks a free one; read it back from app.Urls or BaseUrl) and maps its parts: the Messages API
+ * proxy under api/ia/anthropic (MessagesStub), the account endpoints under api/ (AccountStub) and
+ * the normative module's API under api/normativo (NormativeStub).
  * Everything lives in memory; nothing is ever paid, so the balance stays 0.
  */
 using System.Text.Encodings.Web;
@@ -50,6 +51,7 @@ public static class StubServer
     {
         MessagesStub.Map(app, AnthropicPrefix, state);
         AccountStub.Map(app, state);
+        NormativeStub.Map(app, state);
         app.MapGet("/", () => Results.Text("stub server: Messages API under " + AnthropicPrefix + "/v1, account under /api\n"));
         // Anything else: logged, and refused in the account's error shape.
         app.MapFallback((HttpContext ctx) =>

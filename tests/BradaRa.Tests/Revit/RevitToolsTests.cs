@@ -130,6 +130,44 @@ public sealed class RevitToolsTests
         finally { await server.StopAsync(); }
     }
 
+    /// <summary>
+    /// edit_render reaches the image generator through the account: refused at balance 0. With a balance the
+    /// generator's image comes back and is charged; saving it goes through WPF imaging (ImageFiles), which
+    /// doesn't run here, so that half calls the tool's GeminiClient directly.
+    /// </summary>
+    [Fact]
+    public async Task Edit_render_is_refused_at_balance_zero_and_the_generator_answers_and_charges_with_a_balance()
+    {
+        var server = Stub.Start();
+        var folder = Directory.CreateTempSubdirectory("render").FullName;
+        byte[] png = [0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A, 1, 2, 3];
+        var image = Path.Combine(folder, "fachada.png");
+        File.WriteAllBytes(image, png);
+        Environment.SetEnvironmentVariable("BRADARA_SERVER_URL", server.BaseUrl());
+        Environment.SetEnvironmentVariable("BRADARA_ACCOUNT_TOKEN", "token");
+        try
+        {
+            var refused = await Run("edit_render", $$"""{"image":{{JsonSerializer.Serialize(image)}},"instruction":"Make it a cloudy afternoon"}""");
+            Assert.True(refused.IsError);
+            Assert.Contains("Sem saldo para gerar a imagem", refused.Content);
+            Assert.Single(Directory.GetFiles(folder));
+
+            server.State().BalanceCents = 100;
+            using var generator = AiConnection.ForAccount(server.BaseUrl(), "token").CreateGeminiClient();
+            var request = new GeminiImageRequest { Prompt = "Make it a cloudy afternoon", ImageSize = "1K" };
+            request.Images.Add(new GeminiInputImage("image/png", png, "Image 1"));
+            var result = await generator.GenerateAsync(request, "modelo", CancellationToken.None);
+            Assert.Equal(png, result.Data);
+            Assert.Equal(96, server.State().BalanceCents);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("BRADARA_SERVER_URL", null);
+            Environment.SetEnvironmentVariable("BRADARA_ACCOUNT_TOKEN", null);
+            await server.StopAsync();
+        }
+    }
+
     private sealed class TextObserver(List<string> texts) : IAgentObserver
     {
         public void OnAssistantText(string text) => texts.Add(text);
