@@ -452,6 +452,7 @@ public sealed class ClaudeAgent
             // Confirma o turno no histórico (e zera a área do pendente).
 
             _history.Add(pendingMessage);
+            _imagesInHistory += _pending.Count(block => block.TryPickImage(out _));
             _pending.Clear();
             // The assistant message goes right after the user message it answers. Thinking blocks
             // keep their signatures so they can be sent back on later requests.
@@ -600,9 +601,8 @@ public sealed class ClaudeAgent
                         },
                     }
                     : new BetaImageBlockParam { Source = new BetaFileImageSource { FileID = fileId } });
-                // Attachment images raise the counter that ResultContent checks, but this method
-                // does not compare it with the limit.
-                _imagesInHistory++;
+                // Attachment images are counted toward the limit that ResultContent checks only
+                // when their message is committed to the history.
             }
             else
             {

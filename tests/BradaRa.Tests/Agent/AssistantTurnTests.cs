@@ -95,6 +95,20 @@ public sealed class AssistantTurnTests : IAsyncLifetime
         Assert.Equal(0, agent.MessageCount);
     }
 
+    [Fact]
+    public async Task Only_attached_images_that_were_sent_count_toward_the_image_limit()
+    {
+        var agent = NewAgent(new WallTools());
+        Attachment[] image = [Attachment.Image("planta.png", "image/png", [137, 80, 78, 71])];
+
+        await agent.PrepareTurnAsync("o que há na imagem?", null, image, new Recorder(), default);
+        agent.DiscardPreparedTurn();
+        Assert.Equal(0, agent.Export().ImagesInHistory);
+
+        await agent.RunAsync("o que há na imagem?", null, image, new Recorder(), default);
+        Assert.Equal(1, agent.Export().ImagesInHistory);
+    }
+
     private sealed class WallTools : IToolHost
     {
         public List<string> Created { get; } = new();
