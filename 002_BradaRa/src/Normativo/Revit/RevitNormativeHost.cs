@@ -62,6 +62,9 @@ public sealed class RevitNormativeHost : INormativeHost
         => _dispatcher.InvokeAsync(app =>
         {
             var doc = Find(app, projectKey);
+            var file = FallbackFile(doc.CreationGUID.ToString("N"));
+            if (File.Exists(file))
+                return JsonSerializer.Deserialize<ProjectBinding>(File.ReadAllText(file), NormativeJson.Compact);
             var schema = Schema.Lookup(SchemaGuid);
             var entity = schema == null ? null : doc.ProjectInformation?.GetEntity(schema);
             if (entity != null && entity.IsValid())
@@ -70,8 +73,7 @@ public sealed class RevitNormativeHost : INormativeHost
                 if (!string.IsNullOrWhiteSpace(text))
                     return JsonSerializer.Deserialize<ProjectBinding>(text, NormativeJson.Compact);
             }
-            var file = FallbackFile(doc.CreationGUID.ToString("N"));
-            return File.Exists(file) ? JsonSerializer.Deserialize<ProjectBinding>(File.ReadAllText(file), NormativeJson.Compact) : null;
+            return null;
         }, ct);
 
     public Task<ProjectBinding> WriteBindingAsync(string projectKey, ProjectBinding binding, CancellationToken ct)
@@ -88,6 +90,8 @@ public sealed class RevitNormativeHost : INormativeHost
                     entity.Set(Field, JsonSerializer.Serialize(binding, NormativeJson.Compact));
                     doc.ProjectInformation!.SetEntity(entity);
                 });
+                var stale = FallbackFile(doc.CreationGUID.ToString("N"));
+                if (File.Exists(stale)) File.Delete(stale);
             }
             catch (Exception ex)
             {
@@ -205,6 +209,7 @@ public sealed class RevitNormativeHost : INormativeHost
                          .Cast<RevitLinkInstance>().ToList())
             {
                 var linked = link.GetLinkDocument();
+                if (selection != null && !selection.Contains(link.Id.Value)) continue;
                 if (!mapping.IncludeLinks || linked == null)
                 {
                     snapshot.Gaps.Add(new DataGap
