@@ -200,7 +200,7 @@ public sealed class AnalyzeModelHealthTool : RevitTool
                 byType = realViews.GroupBy(v => v.ViewType.ToString()).ToDictionary(g => g.Key, g => g.Count())
             },
             detail = new { detailLines, modelLines },
-            rooms = new { placed = rooms.Count, unplaced, unenclosed },
+            rooms = new { placed = rooms.Count - unplaced, unplaced, unenclosed },
             unused,
             findings = findings.OrderBy(f => f.Order).ToList(),
             elapsedSeconds = Math.Round(sw.Elapsed.TotalSeconds, 1)
