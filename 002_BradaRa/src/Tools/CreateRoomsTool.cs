@@ -55,7 +55,7 @@ public sealed class CreateRoomsTool : RevitTool
                 if (ra.OptString("number") is { } num) room.Number = num;
                 created.Add(room);
             }
-            if (created.Count == 0) throw new ToolException("Informe 'rooms' ou 'all_enclosed': true.");
+            if (created.Count == 0 && !args.Bool("all_enclosed")) throw new ToolException("Informe 'rooms' ou 'all_enclosed': true.");
             doc.Regenerate();
         });
 

@@ -74,6 +74,7 @@ public sealed class RevitToolsTests
         Assert.Equal(1, Count<Floor>());
         var room = Assert.Single(new FilteredElementCollector(_doc).OfCategory(BuiltInCategory.OST_Rooms).OfType<Room>());
         Assert.Equal(20, room.Area * 0.3048 * 0.3048, 1);
+        await Ok("create_rooms", """{"level":"Térreo","all_enclosed":true}""");
 
         var walls = await Run("query_elements", """{"category":"walls","level":"Térreo"}""");
         Assert.Contains("\"total\":4", walls.Content.Replace(" ", ""));
