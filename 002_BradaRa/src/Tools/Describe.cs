@@ -32,7 +32,7 @@ public static class Describe
                 data["length_m"] = Units.ToMeters(w.get_Parameter(BuiltInParameter.CURVE_ELEM_LENGTH)?.AsDouble() ?? 0);
                 data["width_m"] = Units.ToMeters(w.Width);
                 if (w.get_Parameter(BuiltInParameter.WALL_USER_HEIGHT_PARAM) is { } h) data["height_m"] = Units.ToMeters(h.AsDouble());
-                data["structural"] = w.get_Parameter(BuiltInParameter.WALL_STRUCTURAL_USAGE_PARAM)?.AsInteger() == 1;
+                data["structural"] = w.get_Parameter(BuiltInParameter.WALL_STRUCTURAL_USAGE_PARAM)?.AsInteger() is int usage && usage != (int)StructuralWallUsage.NonBearing;
                 break;
             case Room r:
                 data["number"] = r.Number;

@@ -8,3 +8,11 @@ public enum StructuralType
     Beam,
     Column,
 }
+
+public enum StructuralWallUsage
+{
+    NonBearing,
+    Bearing,
+    Shear,
+    Combined,
+}
