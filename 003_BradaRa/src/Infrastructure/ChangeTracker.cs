@@ -327,7 +327,7 @@ public sealed class ChangeTracker
 
             // Viewports ficam renormalizando na abertura de cada layout (ZOOMEXTENTS interno do ACAD /
             // REGENALL), o que dispara esses eventos sem ninguém mexer e apagaria histórico à toa.
-            if (obj is not (ViewportTableRecord or Layout)) 
+            if (obj is not (ViewportTableRecord or Layout or ViewTableRecord or Viewport)) 
             {
                 UserActivity(doc);
             }
