@@ -477,7 +477,7 @@ public sealed class CadNormativeHost : INormativeHost
             Vector2d mid = (next - p).GetNormal();
             var n2 = new Vector2d(-mid.Y, mid.X);
             double peak = radius - Math.Sqrt(Math.Max(0, radius * radius - chord * chord / 4));
-            double center = radius - peak;
+            double center = Math.Abs(bulge) > 1 ? peak - radius : radius - peak;
             var centerPt = new Point2d((p.X + next.X) / 2, (p.Y + next.Y) / 2)
                          + n2 * (bulge > 0 ? center : -center);
             double start = Math.Atan2(p.Y - centerPt.Y, p.X - centerPt.X);
