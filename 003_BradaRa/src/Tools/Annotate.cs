@@ -55,8 +55,9 @@ public sealed class AddTextsTool : CadTool
     public override ApprovalText DescribeForApproval(CadContext ctx, ToolArgs args)
     {
         var items = args.Objects("texts");
+        using var tr = ctx.Db.TransactionManager.StartOpenCloseTransaction();
         var lines = items.Select(t =>
-            $"\"{Shorten(t.OptString("text") ?? "", 60)}\" em {Draw.Pt(t.Point("position"))}, altura {Approval.N(t.OptDouble("height") ?? args.OptDouble("height") ?? DefaultHeight(ctx.Db))}");
+            $"\"{Shorten(t.OptString("text") ?? "", 60)}\" em {Draw.Pt(t.Point("position"))}, altura {Approval.N(t.OptDouble("height") ?? args.OptDouble("height") ?? StyleHeight(ctx.Db, tr, t.OptString("style")))}").ToList();
         return new ApprovalText($"Escrever {items.Count} texto(s)", Draw.LayersLine(ctx, items, args) + "\n" + Approval.Lines(lines, 15));
     }
 
@@ -123,6 +124,12 @@ public sealed class AddTextsTool : CadTool
 
     private static double DefaultHeight(Database db) =>
         db.Textsize > 0 ? db.Textsize : 2.5;
+
+    private static double StyleHeight(Database db, Transaction tr, string? styleName)
+    {
+        var tsr = (TextStyleTableRecord)tr.GetObject(Cad.TextStyle(db, tr, styleName), OpenMode.ForRead);
+        return tsr.TextSize > 0 ? tsr.TextSize : DefaultHeight(db);
+    }
 
     private static string Shorten(string text, int max) =>
         text.Length <= max ? text : text[..max] + "…";

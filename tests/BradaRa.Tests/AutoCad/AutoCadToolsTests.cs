@@ -62,9 +62,18 @@ public sealed class AutoCadToolsTests : IDisposable
     public void Texts_are_written_then_moved_to_another_layer_and_the_diagnosis_feeds_the_cleanup_plan()
     {
         Run(new CreateLayersTool(), """{"layers":[{"name":"TEXTOS"},{"name":"SOBRA"}]}""");
-        Run(new AddTextsTool(), """{"texts":[{"text":"Sala","position":[1,1],"height":0.2}]}""");
+        using (var tr = _doc.Database.TransactionManager.StartTransaction())
+        {
+            ((TextStyleTableRecord)tr.GetObject(_doc.Database.Textstyle, OpenMode.ForWrite)).TextSize = 0.3;
+            tr.Commit();
+        }
+        const string texts = """{"texts":[{"text":"Sala","position":[1,1]}]}""";
+        var approval = new AddTextsTool().DescribeForApproval(new CadContext(_doc), new ToolArgs(JsonDocument.Parse(texts).RootElement));
+        Assert.Contains("altura 0,3", approval.Details);
+        Run(new AddTextsTool(), texts);
         var handles = ModelEntities().OfType<DBText>().Select(t => t.Handle.ToString()).ToList();
         Assert.Single(handles);
+        Assert.Equal(0.3, ModelEntities().OfType<DBText>().Single().Height, 6);
 
         Run(new SetPropertiesTool(), $$"""{"handles":["{{handles[0]}}"],"layer":"TEXTOS"}""");
         Assert.Equal("TEXTOS", ModelEntities().OfType<DBText>().Single(t => t.TextString == "Sala").Layer);
