@@ -264,8 +264,9 @@ public static class Cad
         if (clean.Equals("byblock", StringComparison.OrdinalIgnoreCase) ||
             clean.Equals("porbloco", StringComparison.OrdinalIgnoreCase))
             return Color.FromColorIndex(ColorMethod.ByBlock, 0);
+        // 256 na tabela de nomes marca o preto verdadeiro (RGB 0,0,0), que não tem índice ACI próprio.
         if (ColorNames.TryGetValue(clean, out var aci))
-            return Color.FromColorIndex(ColorMethod.ByAci, aci);
+            return aci == 256 ? Color.FromRgb(0, 0, 0) : Color.FromColorIndex(ColorMethod.ByAci, aci);
         if (short.TryParse(clean, NumberStyles.Integer, Inv, out var index))
         {
             if (index is < 1 or > 255)

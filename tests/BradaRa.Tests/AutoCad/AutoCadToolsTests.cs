@@ -34,12 +34,13 @@ public sealed class AutoCadToolsTests : IDisposable
     public void Drawn_lines_land_in_model_space_on_their_layer()
     {
         Run(new CreateLayersTool(), """{"layers":[{"name":"PAREDES","color":"1"}]}""");
-        Run(new DrawLinesTool(), """{"lines":[{"start":[0,0],"end":[5,0]},{"start":[5,0],"end":[5,3]}],"layer":"PAREDES"}""");
+        Run(new DrawLinesTool(), """{"lines":[{"start":[0,0],"end":[5,0]},{"start":[5,0],"end":[5,3],"color":"preto"}],"layer":"PAREDES"}""");
 
         var lines = ModelEntities().OfType<Line>().ToList();
         Assert.Equal(2, lines.Count);
         Assert.All(lines, l => Assert.Equal("PAREDES", l.Layer));
         Assert.Equal(8, lines.Sum(l => l.Length), 6);
+        Assert.Equal("0,0,0", Cad.ColorText(lines.Single(l => !l.Color.IsByLayer).Color));
     }
 
     [Fact]
