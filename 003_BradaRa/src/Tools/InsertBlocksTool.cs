@@ -97,6 +97,7 @@ public sealed class InsertBlocksTool : CadTool
         {
             var v = s.EnumerateArray().Select(e => ToolArgs.ToDouble(e, "scale")).ToArray();
             if (v.Length is < 2 or > 3) throw new ToolException("'scale' deve ser um número ou [x, y, z].");
+            if (v.Any(x => Math.Abs(x) < 1e-12)) throw new ToolException("A escala não pode ser zero.");
             return new Scale3d(v[0], v[1], v.Length == 3 ? v[2] : 1);
         }
         var n = ToolArgs.ToDouble(s, "scale");
