@@ -178,7 +178,7 @@ public static class Cad
             throw new ToolException($"Nome de camada inválido: '{name}' (não use < > / \\ \" : ; ? * | , = `).");
         }
 
-        table.UpgradeOpen();
+        if (!table.IsWriteEnabled) table.UpgradeOpen();
         var record = new LayerTableRecord { Name = name };
         var id = table.Add(record);
         tr.AddNewlyCreatedDBObject(record, true);

@@ -92,7 +92,7 @@ public sealed class ModifyLayersTool : CadTool
 
                 foreach (var l in matches)
                 {
-                    l.UpgradeOpen();
+                    if (!l.IsWriteEnabled) l.UpgradeOpen();
                     var newName = layer.OptString("new_name");
                     if (newName != null)
                     {
