@@ -126,6 +126,11 @@ public sealed class LoaderApplication : IExtensionApplication
             {
                 _startupError = "Falha ao criar a ribbon: " + ex.Message;
             }
+
+            if (_core is not null)
+            {
+                AcAp.Application.ShowAlertDialog("Obmetra: " + _startupError);
+            }
         }
     }
 
