@@ -234,7 +234,7 @@ internal sealed class EvalInputs
             var hostAreas = level.Where(a => a.Polygons.Count == 0 && a.HostAreaM2 is not null).Sum(a => a.HostAreaM2!.Value);
             foreach (var h in level.Where(a => a.Polygons.Count == 0 && a.HostAreaM2 is null))
                 r.Problems.Add($"Área computável {h.Id} sem contorno nem área informada.");
-            var levelTotal = sum + hostAreas;
+            var levelTotal = union + hostAreas;
             total += levelTotal;
             r.Steps.Add($"Pavimento {level.Key}: {F(levelTotal, 2)} m² computáveis ({level.Count()} elemento(s)).");
         }
@@ -333,6 +333,8 @@ internal sealed class EvalInputs
             r.Items.Add(("Área do terreno (declarada × medida)", Math.Abs(measuredLot.Value - dl) / dl, measuredLot.ElementIds));
         // A divergência do terreno já entra como item acima; o achado equivalente de Lot() sai.
         r.Problems.RemoveAll(p => p.StartsWith("Área do terreno medida", StringComparison.Ordinal));
+        // Sem contorno de terreno, a comparação do terreno apenas não ocorre.
+        r.Problems.Remove("Nenhum contorno de terreno fechado classificado no projeto.");
         foreach (var el in Snapshot.Elements.Where(e => e.RoleOrigin != ValueOrigin.Inferido && e.Polygons.Count > 0))
         {
             if (!el.Properties.TryGetValue("areaDeclaradaM2", out var declaredRaw)) continue;

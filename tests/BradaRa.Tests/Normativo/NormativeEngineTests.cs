@@ -136,6 +136,30 @@ public class NormativeEngineTests
     }
 
     [Fact]
+    public void AreaFamiliesUniteOverlapsAndCompareDeclaredAreasWithoutALot()
+    {
+        var snapshot = Site();
+        foreach (var (id, rect) in new[] { ("a1", Rect(0, 0, 10, 10)), ("a2", Rect(5, 0, 15, 10)) })
+        {
+            var area = Element(id, ElementRole.AreaComputavel, rect);
+            area.Level = "Térreo";
+            snapshot.Elements.Add(area);
+        }
+        var coefficient = NormativeEngine.Run(Pack(Rule(RuleFamilies.CoeficienteAproveitamento, Row("ca", max: 1))), snapshot.Seal(), Context(), Env, null, DateTimeOffset.UnixEpoch).Findings[0];
+        Assert.Equal(150, coefficient.Measurements.Single(m => m.Name == "Área computável total").Value, 6);
+
+        // Sem contorno de terreno, a consistência compara só as áreas declaradas dos elementos.
+        var noLot = Site(withLot: false);
+        var declared = Element("sala", ElementRole.AreaComputavel, Rect(0, 0, 10, 10));
+        declared.Properties["areaDeclaradaM2"] = "100";
+        noLot.Elements.Add(declared);
+        var row = Row("cons");
+        row.RelativeTolerance = 0.05;
+        var consistency = NormativeEngine.Run(Pack(Rule(RuleFamilies.ConsistenciaAreas, row)), noLot.Seal(), Context(), Env, null, DateTimeOffset.UnixEpoch).Findings[0];
+        Assert.Equal(Outcome.Conforme, consistency.Outcome);
+    }
+
+    [Fact]
     public void GeometryUnitesOverlapsAndMeasuresSetbacks()
     {
         var union = Geo.Union([Rect(0, 0, 10, 10), Rect(5, 0, 15, 10)]);
