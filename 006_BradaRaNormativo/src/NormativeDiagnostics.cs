@@ -79,7 +79,7 @@ public static class NormativeDiagnostics
     private static void Add(List<DiagnosticItem> items, string code, GapSeverity severity, string message,
         string family, List<string> ids)
     {
-        var existing = items.FirstOrDefault(i => i.Message == message);
+        var existing = items.FirstOrDefault(i => i.Message == message && i.Severity == severity);
         if (existing != null)
         {
             if (!existing.Families.Contains(family)) existing.Families.Add(family);
