@@ -54,7 +54,7 @@ public static class RuleSelfTest
         {
             var pack = PackFor(spec, approvedProvisions);
             var ctx = cases.FirstOrDefault()?.Context ?? new SiteContext { ConfirmedByProfessional = true, SpecialRegimesChecked = true };
-            var env = new AnalysisEnvironment { AnalysisDate = cases.FirstOrDefault()?.AnalysisDate ?? DateTime.Today, Production = false };
+            var env = new AnalysisEnvironment { AnalysisDate = cases.FirstOrDefault() is { } c0 && c0.AnalysisDate != default ? c0.AnalysisDate : DateTime.Today, Production = false };
 
             // Sem nada informado, o projeto não pode resultar em conforme.
             var empty = NormativeEngine.Run(pack, new ModelSnapshot().Seal(), ctx, env, null, DateTimeOffset.UnixEpoch).Findings[0].Outcome;
@@ -64,7 +64,8 @@ public static class RuleSelfTest
             {
                 var unconfirmed = Clone(c.Context);
                 unconfirmed.ConfirmedByProfessional = false;
-                var outcome = NormativeEngine.Run(pack, c.Snapshot, unconfirmed, env, null, DateTimeOffset.UnixEpoch).Findings[0].Outcome;
+                var envC = new AnalysisEnvironment { AnalysisDate = c.AnalysisDate == default ? DateTime.Today : c.AnalysisDate, Production = false };
+                var outcome = NormativeEngine.Run(pack, c.Snapshot, unconfirmed, envC, null, DateTimeOffset.UnixEpoch).Findings[0].Outcome;
                 report.Add(outcome is not Outcome.Conforme,
                     $"Caso \"{c.Name}\" sem confirmação do imóvel não resulta em conforme.");
             }
