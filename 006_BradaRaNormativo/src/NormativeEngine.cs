@@ -68,7 +68,7 @@ public static class NormativeEngine
             result.Findings.Add(finding);
         }
 
-        // Cálculos auxiliares e plano de correção (RF-09, RF-10).
+        // Cálculos auxiliares e plano de correção.
         result.Diagnostics = NormativeDiagnostics.Run(snapshot, context,
             rules.Select(r => r.Family).Distinct());
         result.Corrections = CorrectionPlanner.Plan(snapshot, result.Diagnostics);
@@ -192,7 +192,7 @@ public static class NormativeEngine
         if (result.Problems.Count > 0 || result.Value is null)
             return Stop(f, Outcome.Inconclusivo, "Dados insuficientes ou inconsistentes para concluir.", data: true, pending: result.Problems);
 
-        // Consistência entre áreas (RF-08): tolerância relativa na linha de parâmetros.
+        // Consistência entre áreas: tolerância relativa na linha de parâmetros.
         double? tolerance = rule.Family == "consistencia-areas" ? row.RelativeTolerance : null;
         if (rule.Family == "consistencia-areas" && tolerance is null)
             return Stop(f, Outcome.Inconclusivo, "A linha de parâmetros não define a tolerância de divergência.");
